@@ -752,12 +752,12 @@ namespace Paka
             try
             {
                 XmlDocument Help = new XmlDocument();
-                Help.Load(IAppType.GetAppType().GetHelpPath(feeder.fRok));
+                Help.Load(IAppType.GetAppType().GetHelpPath());
                 XmlNode node = null;
-                // fAutoryzacja_pomoc is placed directly inside a quoted XPath literal, so an id
+                // The id is placed directly inside a quoted XPath literal, so an id
                 // containing an apostrophe makes the query invalid. The exception is swallowed
                 // below and the default title is kept.
-                node = Help.SelectSingleNode("//komunikaty/komunikat[(@id='" + feeder.fAutoryzacja_pomoc + "')]");
+                node = Help.SelectSingleNode("//komunikaty/komunikat[(@id='autoryzacja_edeklaracji_" + feeder.RokBiezacy + "')]");
 
                 if (node != null)
                 {
@@ -780,11 +780,11 @@ namespace Paka
         {
             // A missing help file and a missing or empty message produce different messages. Any
             // other exception is shown in full.
-            String id = feeder.fAutoryzacja_pomoc;
+            String id = "autoryzacja_edeklaracji_" + feeder.RokBiezacy;
             XmlDocument Help = new XmlDocument();
             try
             {
-                Help.Load(IAppType.GetAppType().GetHelpPath(feeder.fRok));
+                Help.Load(IAppType.GetAppType().GetHelpPath());
             }
             catch (Exception)
             {
