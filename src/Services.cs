@@ -16,7 +16,7 @@ namespace Paka
 		const string nsBIR = "http://CIS/BIR/PUBL/2014/07";
 		const string nsBIRDane = "http://CIS/BIR/PUBL/2014/07/DataContract";
 		const string akcjaBIR = "http://CIS/BIR/PUBL/2014/07/IUslugaBIRzewnPubl/";
-		const string nsVAT = "http://www.mf.gov.pl/uslugiBiznesowe/uslugiDomenowe/AP/WeryfikacjaVAT/2016/03/01";
+		const string nsVAT = "http://www.mf.gov.pl/uslugiBiznesowe/uslugiDomenowe/AP/WeryfikacjaVAT/2018/03/01";
 
 		string gus_url = Ustawienie("gus_url", "https://wyszukiwarkaregon.stat.gov.pl/wsBIR/UslugaBIRzewnPubl.svc");
 		string gus_klucz = Ustawienie("gus_klucz", "");
@@ -67,7 +67,7 @@ namespace Paka
 				HttpWebRequest req = (HttpWebRequest)WebRequest.Create(vat_url);
 				req.Method = "POST";
 				req.ContentType = "text/xml; charset=utf-8";
-				req.Headers.Add("SOAPAction", "\"http://www.mf.gov.pl/uslugiBiznesowe/uslugiDomenowe/AP/WeryfikacjaVAT/2016/03/01/WeryfikacjaVAT/SprawdzNIPNaDzien\"");
+				req.Headers.Add("SOAPAction", "\"http://www.mf.gov.pl/uslugiBiznesowe/uslugiDomenowe/AP/WeryfikacjaVAT/2018/03/01/WeryfikacjaVAT/SprawdzNIPNaDzien\"");
 				XmlDocument odp = Koperta(Wyslij(req, koperta));
 				XmlNode komunikat = odp.SelectSingleNode("//*[local-name()='Komunikat']");
 				if (komunikat == null)
