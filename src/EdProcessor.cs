@@ -54,10 +54,10 @@ namespace Paka
 		public string send_status_opis="";
 
 		// adresy serwisow MF
-		private string url_bulk_testowy="https://test-ubd.mf.gov.pl/uslugi/dokumenty";
-		private string url_bulk_roboczy="https://ubd.mf.gov.pl/uslugi/dokumenty";
-		private string url_testowy="https://test-bramka.edeklaracje.gov.pl";
-		private string url_roboczy="https://bramka.e-deklaracje.mf.gov.pl";
+		private string url_bulk_testowy=Services.Ustawienie("url_bulk_testowy", "https://test-ubd.mf.gov.pl/uslugi/dokumenty");
+		private string url_bulk_roboczy=Services.Ustawienie("url_bulk_roboczy", "https://ubd.mf.gov.pl/uslugi/dokumenty");
+		private string url_testowy=Services.Ustawienie("url_testowy", "https://test-bramka.edeklaracje.gov.pl");
+		private string url_roboczy=Services.Ustawienie("url_roboczy", "https://bramka.e-deklaracje.mf.gov.pl");
 
 		internal EdProcessor(JupiterFeeder jupFeeder)
 		{
