@@ -787,9 +787,10 @@ namespace Paka
             switch (commonAction)
             {
                 case Action.Nowa:
-                    // Returns the wizard to its stored state only when creation succeeded for
-                    // every feeder. A failure leads to CreateError.
-                    if (!RunActionOnAll(commonAction, false, Steps.CreateError, Steps.None)) PrepareWizzard();
+                    // Returns the wizard to its stored state, with the signature-type list
+                    // rebuilt for it, only when creation succeeded for every feeder. A failure
+                    // leads to CreateError.
+                    if (!RunActionOnAll(commonAction, false, Steps.CreateError, Steps.None)) Feeders = feeders;
                     break;
                 case Action.Utworzona:
                     if (wizzard_step == Steps.CreatedSignOnly)

@@ -7,6 +7,9 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
+// Stand-ins listen on fixed ports and the dialog scripts see every open form: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Paka.Tests
 {
     /// <summary>
@@ -156,6 +159,28 @@ namespace Paka.Tests
             if (!proces.HasExited)
                 proces.Kill();
             proces.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// Under dotnet test on Mono, Application.StartupPath is the SDK's test host folder, not the
+    /// output folder: the data files the library reads from there are copied next to the host.
+    /// </summary>
+    static class Dane
+    {
+        public static void Przygotuj()
+        {
+            string z = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            if (Path.GetFullPath(Application.StartupPath) == Path.GetFullPath(z))
+                return;
+            IEnumerable<string> pliki = Directory.GetFiles(z, "*.xsl").Concat(new[] { "xsl", "skrypty" }
+                .Where(k => Directory.Exists(Path.Combine(z, k))).SelectMany(k => Directory.GetFiles(Path.Combine(z, k), "*", SearchOption.AllDirectories)));
+            foreach (string plik in pliki)
+            {
+                string cel = Path.Combine(Application.StartupPath, plik.Substring(z.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(cel));
+                File.Copy(plik, cel, true);
+            }
         }
     }
 

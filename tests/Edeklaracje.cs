@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+using Paka;
+using Xunit;
+
+namespace Paka.Tests
+{
+    /// <summary>
+    /// e-Deklaracje end to end through EntryPoint and the wizard's own controls, against
+    /// stubs/bramka.py (its income for PESEL 80010112345 is 58200.00).
+    /// </summary>
+    public class Edeklaracje
+    {
+        const string Dobra = "58200.00";
+
+        public Edeklaracje()
+        {
+            Dane.Przygotuj();
+        }
+
+        static string Przyklad(string plik)
+        {
+            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "przyklady", plik));
+        }
+
+        static XmlDocument Zapis(string save)
+        {
+            XmlDocument d = new XmlDocument();
+            d.LoadXml(save);
+            return d;
+        }
+
+        static string Wartosc(string save, string xpath)
+        {
+            return Zapis(save).SelectSingleNode(xpath).InnerText;
+        }
+
+        /// <summary>Clicks after the timer's tick has returned, so dialogs the click opens are driven too.</summary>
+        static void Klik(Control w, string nazwa)
+        {
+            Button b = Okna.Znajdz<Button>(w, nazwa);
+            w.BeginInvoke((MethodInvoker)b.PerformClick);
+        }
+
+        /// <summary>A step: waits until the wizard is idle with btnAkcja showing the text, then acts.</summary>
+        static Func<List<Form>, bool> Przy(string akcja, System.Action<Form> co)
+        {
+            return formy =>
+            {
+                Form f = formy.FirstOrDefault(x => x.Name == "Wizzard" && x.Visible);
+                if (f == null || !Okna.Znajdz<Control>(f, "WizzardCtrl1").Enabled)
+                    return false;
+                Button b = Okna.Znajdz<Button>(f, "btnAkcja");
+                if (akcja != null && (!b.Visible || b.Text != akcja) || akcja == null && b.Visible)
+                    return false;
+                co(f);
+                return true;
+            };
+        }
+
+        static Func<List<Form>, bool> Kliknij(string akcja)
+        {
+            return Przy(akcja, f => Klik(f, "btnAkcja"));
+        }
+
+        static Func<List<Form>, bool> Kwota(string kwota)
+        {
+            return Przy("Autoryzuj", f => { Okna.Znajdz<TextBox>(f, "txtKwota").Text = kwota; Klik(f, "btnAkcja"); });
+        }
+
+        static string Info(Form f)
+        {
+            return Okna.Znajdz<TextBox>(f, "txtInfo").Text;
+        }
+
+        /// <summary>Asks the stand-in directly for the UPO of refId at one gateway; gives the status.</summary>
+        static string StatusUpo(string bramka, string refId)
+        {
+            string koperta = "<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body><n:requestUPO xmlns:n=\"urn:n\"><n:document>" + refId + "</n:document></n:requestUPO></s:Body></s:Envelope>";
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/soap+xml";
+                XmlDocument d = new XmlDocument();
+                d.LoadXml(wc.UploadString("http://127.0.0.1:18081/" + bramka + "/uslugi/dokumenty", koperta));
+                return d.GetElementsByTagName("ns:status")[0].InnerText;
+            }
+        }
+
+        string DoModal(Okna okna, string plik, string save)
+        {
+            string wynik = null;
+            okna.Prowadz(() => wynik = new EntryPoint().DoModal(Przyklad(plik), plik, save), 60);
+            Assert.True(okna.Pozostalo == 0, "Niewykonane kroki: " + okna.Pozostalo + "\n" + string.Join("\n", okna.Komunikaty));
+            return wynik;
+        }
+
+        [Fact]
+        public void Create_zwraca_utworzona_deklaracje()
+        {
+            string save = new EntryPoint().Create(Przyklad("rozliczenie.xml"), "rozliczenie.xml", "");
+            Assert.Equal("Utworzona", Wartosc(save, "/Edeklaracje/Edeklaracja[@kod='PIT37']/StatusElfina"));
+            XmlDocument dekl = Zapis(Wartosc(save, "//Edeklaracja/Dane"));
+            Assert.Equal("Deklaracja", dekl.DocumentElement.LocalName);
+            Assert.Equal("PIT-37", dekl.GetElementsByTagName("KodFormularza")[0].InnerText);
+            Assert.Equal("80010112345", dekl.GetElementsByTagName("etd:PESEL")[0].InnerText);
+            Assert.Equal("60000.00", dekl.GetElementsByTagName("P_21")[0].InnerText);
+        }
+
+        [Fact]
+        public void Korekta_niesie_zalacznik_ORD_ZU()
+        {
+            string save = new EntryPoint().Create(Przyklad("korekta.xml"), "korekta.xml", "");
+            XmlDocument dekl = Zapis(Wartosc(save, "//Edeklaracja/Dane"));
+            XmlNode zal = dekl.DocumentElement.LastChild;
+            Assert.Equal("Zalaczniki", zal.LocalName);
+            Assert.StartsWith("ORD-ZU", zal.FirstChild.InnerText);
+            Assert.Contains("poprawionej informacji PIT-11", zal.InnerText);
+        }
+
+        [Fact]
+        public void DoModal_podpis_wysylka_UPO_i_ponowne_otwarcie()
+        {
+            Certyfikat.Przygotuj();
+            using (new Stub(18081, "bramka.py"))
+            {
+                string xml = null;
+                Okna okna = new Okna()
+                    .Krok(Kliknij("Utwórz e-deklarację"))
+                    .Krok(Przy("Dalej >", f => Klik(f, "btnPokazXML")))
+                    .Na("XMLOutput", f => { xml = Okna.Znajdz<TextBox>(f, "textBoxOutput").Text; f.Close(); })
+                    .Krok(Przy("Dalej >", f =>
+                    {
+                        ComboBox cmb = Okna.Znajdz<ComboBox>(f, "cmbRodzajPodpisu");
+                        cmb.SelectedIndex = cmb.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Podpis kwalifikowany");
+                        Klik(f, "btnAkcja");
+                    }))
+                    .Krok(Kliknij("Podpisz cyfrowo"))
+                    .Krok(Certyfikat.Wybierz())
+                    .Krok(Kliknij("Wyślij podpisaną deklarację"))
+                    .Krok(Kliknij("Pobierz UPO"))
+                    .Krok(Przy(null, f => Klik(f, "btnAnuluj")));
+                string save = DoModal(okna, "rozliczenie.xml", "");
+                Assert.Contains("<etd:PESEL>80010112345</etd:PESEL>", xml);
+                Assert.Equal("Złożona", Wartosc(save, "//Edeklaracja/StatusElfina"));
+                Assert.Equal("podpis", Zapis(save).SelectSingleNode("//DaneDoWysylki/@sposob_autoryzacji").Value);
+                Assert.Contains("<NumerReferencyjny>", Wartosc(save, "//Wysylki/Robocza/UPO"));
+
+                string info = null;
+                okna = new Okna().Krok(Przy(null, f => { info = Info(f) + Okna.Znajdz<Button>(f, "btnPokazXML").Text; Klik(f, "btnAnuluj"); }));
+                Assert.Equal(save, DoModal(okna, "rozliczenie.xml", save));
+                Assert.Contains("Dokument złożony", info);
+                Assert.EndsWith("Pokaż UPO", info);
+            }
+        }
+
+        [Fact]
+        public void DoModal_autoryzacja_zla_kwota_414_dobra_UPO_i_pomoc()
+        {
+            using (new Stub(18081, "bramka.py"))
+            {
+                string tytul = null, po414 = null;
+                Okna okna = new Okna()
+                    .Krok(Kliknij("Utwórz e-deklarację"))
+                    .Krok(Kliknij("Dalej >"))
+                    .Krok(Przy("Autoryzuj", f => Klik(f, "btnBezPodpisu")))
+                    .Na("PomocFrm", f => { tytul = f.Text; f.Close(); })
+                    .Krok(Kwota("1000.00"))
+                    .Krok(Kliknij("Wyślij autoryzowaną deklarację"))
+                    .Krok(Kliknij("Pobierz UPO"))
+                    .Krok(Przy("Autoryzuj", f => po414 = Info(f) + Okna.Znajdz<Control>(f, "panelAutoryzuj").Visible))
+                    .Krok(Kwota(Dobra))
+                    .Krok(Kliknij("Wyślij autoryzowaną deklarację"))
+                    .Krok(Kliknij("Pobierz UPO"))
+                    .Krok(Przy(null, f => Klik(f, "btnAnuluj")));
+                string save = DoModal(okna, "rozliczenie.xml", "");
+                XmlDocument pomoc = new XmlDocument();
+                pomoc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "skrypty", "pomoc_edeklaracje.xml"));
+                Assert.Equal(pomoc.SelectSingleNode("//komunikat[@id='autoryzacja_edeklaracji_" + DateTime.Now.Year + "']/@tytul").Value, tytul);
+                Assert.Contains("414", po414);
+                Assert.EndsWith("True", po414);
+                XmlNodeList wysylki = Zapis(save).SelectNodes("//Wysylki/Robocza");
+                Assert.Equal(2, wysylki.Count);
+                Assert.Equal("414", wysylki[0].SelectSingleNode("StatusUpoNumer").InnerText);
+                Assert.Equal("", wysylki[0].SelectSingleNode("UPO").InnerText);
+                Assert.Equal("200", wysylki[1].SelectSingleNode("StatusUpoNumer").InnerText);
+                Assert.Equal("Złożona", Wartosc(save, "//Edeklaracja/StatusElfina"));
+            }
+        }
+
+        [Fact]
+        public void GetUpoVal_numer_referencyjny_i_data_wystawienia()
+        {
+            using (new Stub(18081, "bramka.py"))
+            {
+                string plik = Przyklad("rozliczenie.xml");
+                Rozliczenie r = new Rozliczenie(plik, "rozliczenie.xml", "");
+                EdProcessor p = r.feeders[0].Processor;
+                Assert.True(p.UtworzEdeklaracje() && p.Autoryzuj(Dobra) && p.SendUnsignedDoc() && p.PobierzUPO());
+                XmlDocument upo = Zapis(r.feeders[0].Upo);
+                EntryPoint ep = new EntryPoint();
+                Assert.Equal(upo.GetElementsByTagName("NumerReferencyjny")[0].InnerText, ep.GetUpoVal(plik, "rozliczenie.xml", r.XmlSaveStr, "PIT37", "UPO_NumerReferencyjny"));
+                Assert.Equal(upo.GetElementsByTagName("xades:SigningTime")[0].InnerText, ep.GetUpoVal(plik, "rozliczenie.xml", r.XmlSaveStr, " ", "UPO_DataWystawienia"));
+            }
+        }
+
+        [Fact]
+        public void SetTrybDomyslny_false_wysyla_na_testowa_i_ponownie_w_trybie_roboczym()
+        {
+            using (new Stub(18081, "bramka.py"))
+            {
+                try
+                {
+                    new EntryPoint().SetTrybDomyslny(false);
+                    Okna okna = new Okna()
+                        .Krok(Kliknij("Utwórz e-deklarację"))
+                        .Krok(Kliknij("Dalej >"))
+                        .Krok(Kwota(Dobra))
+                        .Krok(Kliknij("Wyślij autoryzowaną deklarację"))
+                        .Krok(Kliknij("Pobierz UPO"))
+                        .Krok(Kliknij("Wyślij w trybie roboczym"))
+                        .Krok(Kliknij("Pobierz UPO"))
+                        .Krok(Przy(null, f => Klik(f, "btnAnuluj")));
+                    XmlDocument save = Zapis(DoModal(okna, "rozliczenie.xml", ""));
+                    string testowa = save.SelectSingleNode("//Wysylki/Testowa/NumerReferencyjny").InnerText;
+                    string robocza = save.SelectSingleNode("//Wysylki/Robocza/NumerReferencyjny").InnerText;
+                    Assert.Equal("200", StatusUpo("testowa", testowa));
+                    Assert.Equal("400", StatusUpo("robocza", testowa));
+                    Assert.Equal("200", StatusUpo("robocza", robocza));
+                }
+                finally
+                {
+                    JupiterFeeder.trybDomyslny = JPKSupport.trybDomyslny = true;
+                    JPKSupport.ukryj_testowy = false;
+                }
+            }
+        }
+    }
+}
