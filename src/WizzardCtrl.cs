@@ -918,6 +918,7 @@ namespace Paka
                     if (support.Ostatnia_wysylka.Upo != null && !support.Tryb_roboczy)
                     {
                         support.Tryb_roboczy = true;
+                        support.Ostatnia_akcja = Action.Zweryfikowana;
                         action = Action.Zweryfikowana;
                         support.Ostatnia_wysylka.status_nr = null;
                         support.Ostatnia_wysylka.status_opis = null;
