@@ -91,7 +91,9 @@ namespace Paka.Tests
 
         public static string TekstFormy(Control c)
         {
-            string t = "";
+            // Mono's message box draws its text itself, kept in the field msgbox_text.
+            System.Reflection.FieldInfo tekst = c.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            string t = tekst != null ? tekst.GetValue(c) + " " : "";
             foreach (Control k in c.Controls)
             {
                 if (k is Label || k is TextBox)
