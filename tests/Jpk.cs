@@ -170,7 +170,7 @@ namespace Paka.Tests
                     .Krok(Gdy("Wysłano plik JPK", "Pobierz UPO", f => f.Close()));
                 okna.Prowadz(() => save = new EntryPoint().DoModalJPK(Plik, Nazwa, "", Xsd));
                 Assert.True(okna.Pozostalo == 0, string.Join("\n", okna.Komunikaty));
-                Assert.Contains(okna.Komunikaty, k => k.StartsWith("Profil Zaufany ePUAP"));
+                Assert.Contains(okna.Komunikaty, k => k.StartsWith("Profil Zaufany ePUAP") && k.Contains("Odmowa"));
                 Assert.Equal("Przetwarzany", Wezel(save, "//StatusElfina"));
                 Assert.Contains("KOWALSKI", Wezel(save, "//InitUploadSigned"));
             }
