@@ -1,6 +1,6 @@
 -- Baza rozliczeń Paka na SQL Server: tabele, widok vRozliczenia i procedura spEDEKLARACJA,
 -- z których korzystają Rozliczenie(id, SqlConnection) i DbFeeder.
--- Uruchom w pustej bazie, np.: sqlcmd -S serwer -d Paka -i baza.sql
+-- Uruchom w pustej bazie, np.: sqlcmd -S serwer -d Paka -f 65001 -i baza.sql (plik w UTF-8)
 
 CREATE TABLE tWERSJA_ROZLICZEN (
 	id int NOT NULL CONSTRAINT PK_tWERSJA_ROZLICZEN PRIMARY KEY,
