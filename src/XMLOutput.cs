@@ -327,8 +327,8 @@ namespace Paka
 				// embedded script.
 				xt.Load(xslt, new XsltSettings(true, false), resolver);
 				xt.Transform(xtrUPO, null, sw);
-				this.webBrowser1.Navigate(tempFile);
 				sw.Close();
+				this.webBrowser1.Navigate(tempFile);
 			}
 			catch (System.Exception)
 			{

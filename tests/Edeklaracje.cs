@@ -129,7 +129,7 @@ namespace Paka.Tests
             Certyfikat.Przygotuj();
             using (new Stub(18081, "bramka.py"))
             {
-                string xml = null;
+                string xml = null, upo = null;
                 Okna okna = new Okna()
                     .Krok(Kliknij("Utwórz e-deklarację"))
                     .Krok(Przy("Dalej >", f => Klik(f, "btnPokazXML")))
@@ -144,9 +144,14 @@ namespace Paka.Tests
                     .Krok(Certyfikat.Wybierz())
                     .Krok(Kliknij("Wyślij podpisaną deklarację"))
                     .Krok(Kliknij("Pobierz UPO"))
+                    .Krok(Przy(null, f => Klik(f, "btnPokazXML")))
+                    .Na("XMLOutput", f => { upo = Okna.Znajdz<TextBox>(f, "textBoxOutput").Text + Okna.Znajdz<Button>(f, "btnPrint").Visible; f.Close(); })
                     .Krok(Przy(null, f => Klik(f, "btnAnuluj")));
                 string save = DoModal(okna, "rozliczenie.xml", "");
+                Assert.Empty(okna.Komunikaty);
                 Assert.Contains("<etd:PESEL>80010112345</etd:PESEL>", xml);
+                Assert.Contains("<SkrotDokumentu>", upo);
+                Assert.EndsWith("True", upo);
                 Assert.Equal("Złożona", Wartosc(save, "//Edeklaracja/StatusElfina"));
                 Assert.Equal("podpis", Zapis(save).SelectSingleNode("//DaneDoWysylki/@sposob_autoryzacji").Value);
                 Assert.Contains("<NumerReferencyjny>", Wartosc(save, "//Wysylki/Robocza/UPO"));
