@@ -27,7 +27,8 @@ namespace Paka
 		private JupiterFeeder feeder;
 		/// <summary>
 		/// Tryb_roboczy picks the hosts without the "test-" prefix, and IsBulk picks the bulk
-		/// service.
+		/// service. The bulk addresses name the service itself; the others are hosts that get
+		/// "/uslugi/dokumenty" appended.
 		/// </summary>
 		private string Url
 		{
@@ -688,7 +689,7 @@ namespace Paka
                 // force for later requests, PobierzUPO included.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+"/uslugi/dokumenty?wsdl");
+				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+(feeder.IsBulk() ? "" : "/uslugi/dokumenty")+"?wsdl");
 
 				httpWReq.ContentType="application/soap+xml";
 				httpWReq.Method="POST";
@@ -782,7 +783,7 @@ namespace Paka
 
 			try
 			{
-				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+"/uslugi/dokumenty?wsdl");
+				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+(feeder.IsBulk() ? "" : "/uslugi/dokumenty")+"?wsdl");
 
 				httpWReq.ContentType="application/soap+xml";
 				httpWReq.Method="POST";

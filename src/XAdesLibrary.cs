@@ -41,10 +41,17 @@ namespace Paka
 
             //flag potrzebne do podpisania atrybutów epp
             doc.PreserveWhitespace = true;
-            doc.LoadXml(xml_to_sign);
-            // The parsed nodes become the content of a ds:Object with Id "Dokument", so the
-            // signature envelops the document and the "#Dokument" reference digests that object.
-            dataObject.Data = doc.ChildNodes;
+            // XML content is parsed and its nodes become the content of a ds:Object with Id
+            // "Dokument"; other content (the base64 text of a bulk zip) becomes the text of that
+            // object. Either way the signature envelops the document and the "#Dokument"
+            // reference digests that object.
+            if (xml_to_sign.TrimStart().StartsWith("<"))
+            {
+                doc.LoadXml(xml_to_sign);
+                dataObject.Data = doc.ChildNodes;
+            }
+            else
+                dataObject.Data = doc.CreateElement("Dokument").AppendChild(doc.CreateTextNode(xml_to_sign)).ParentNode.ChildNodes;
             dataObject.Id = "Dokument";
 
             xadesSignedXml.AddObject(dataObject);

@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the Ministry of Finance e-Deklaracje gateway (bramka e-Deklaracji): a SOAP 1.2
-service at .../uslugi/dokumenty, under /testowa (test gateway) and /robocza (working gateway).
+service at .../uslugi/dokumenty, under /testowa (test gateway) and /robocza (working gateway), and
+its bulk twin under /testowa-zbiorcza and /robocza-zbiorcza.
 
 Methods, as EdProcessor calls them (the request's Body holds <method><document>TEXT</document>):
   sendDocument        TEXT = base64 of a signed XML document (ds:Signature with SignatureValue and
@@ -12,6 +13,10 @@ Methods, as EdProcessor calls them (the request's Body holds <method><document>T
                       kept document; an authorised document whose podp:Kwota differs from the
                       income held for its PESEL or NIP in bramka_przychody.txt gets 414 and no UPO;
                       an unknown number gets 400.
+Bulk (only under the -zbiorcza prefixes), answering like their twins:
+  wyslijDokumentZbiorczy  TEXT = base64 of a signed XML document whose ds:Object Dokument holds as
+                      its text the base64 of a zip with dane.xml; it is unpacked and checked.
+  pobierzUPO          like requestUPO.
 Answers carry ns:refId, ns:status, ns:statusOpis and ns:upo. Each gateway keeps its own documents.
 Usage: python3 stubs/bramka.py [port]   (127.0.0.1, port 18081 by default)
 """
@@ -20,11 +25,13 @@ import datetime
 import decimal
 import hashlib
 import http.server
+import io
 import os
 import secrets
 import sys
 import threading
 import xml.etree.ElementTree as ET
+import zipfile
 from xml.sax.saxutils import escape
 
 SOAP = "http://www.w3.org/2003/05/soap-envelope"
@@ -38,7 +45,7 @@ STATUSY = {
     408: "Dokument nie może zostać odczytany lub nie ma wymaganej struktury",
     414: "Dane autoryzujące niezgodne z danymi podatnika",
 }
-BRAMKI = ("testowa", "robocza")
+BRAMKI = ("testowa", "robocza", "testowa-zbiorcza", "robocza-zbiorcza")
 
 dokumenty = {}  # (bramka, refId) -> kept document
 blokada = threading.Lock()
@@ -70,7 +77,7 @@ def pierwszy(korzen, nazwa, ns=None):
     return None
 
 
-def przyjmij(bramka, tekst, podpisany):
+def przyjmij(bramka, tekst, podpisany, zbiorczy=False):
     """Decodes and checks a document; keeps it and returns its reference number, or None."""
     try:
         dane = base64.b64decode(tekst.strip(), validate=True)
@@ -84,6 +91,13 @@ def przyjmij(bramka, tekst, podpisany):
         if wartosc is None or not (wartosc.text or "").strip() or cert is None or not (cert.text or "").strip():
             return None
         autoryzacja = None
+        if zbiorczy:
+            try:
+                obiekt = [o for o in podpis.iter("{%s}Object" % DS) if o.get("Id") == "Dokument"][0]
+                with zipfile.ZipFile(io.BytesIO(base64.b64decode(obiekt.text.strip(), validate=True))) as z:
+                    korzen = ET.fromstring(z.read("dane.xml"))
+            except Exception:
+                return None
     else:
         autoryzacja = pierwszy(korzen, "DaneAutoryzujace", PODP)
         if autoryzacja is None:
@@ -179,10 +193,11 @@ class Obsluga(http.server.BaseHTTPRequestHandler):
         except Exception:
             self.wyslij(400, "Niepoprawne żądanie SOAP", "text/plain; charset=utf-8")
             return
-        if metoda in ("sendDocument", "sendUnsignDocument"):
-            ref = przyjmij(bramka, tekst, metoda == "sendDocument")
+        zbiorcza = bramka.endswith("-zbiorcza")
+        if metoda in ("sendDocument", "sendUnsignDocument") and not zbiorcza or metoda == "wyslijDokumentZbiorczy" and zbiorcza:
+            ref = przyjmij(bramka, tekst, metoda != "sendUnsignDocument", zbiorcza)
             self.wyslij(200, odpowiedz(metoda, 300 if ref else 408, ref))
-        elif metoda == "requestUPO":
+        elif metoda == ("pobierzUPO" if zbiorcza else "requestUPO"):
             status, tresc = upo(bramka, tekst)
             self.wyslij(200, odpowiedz(metoda, status, None, tresc))
         else:

@@ -92,12 +92,24 @@ namespace Paka.Tests
             }
         }
 
+        static void Prowadz(Okna okna, System.Action modal)
+        {
+            okna.Prowadz(modal, 60);
+            Assert.True(okna.Pozostalo == 0, "Niewykonane kroki: " + okna.Pozostalo + "\n" + string.Join("\n", okna.Komunikaty));
+        }
+
         string DoModal(Okna okna, string plik, string save)
         {
             string wynik = null;
-            okna.Prowadz(() => wynik = new EntryPoint().DoModal(Przyklad(plik), plik, save), 60);
-            Assert.True(okna.Pozostalo == 0, "Niewykonane kroki: " + okna.Pozostalo + "\n" + string.Join("\n", okna.Komunikaty));
+            Prowadz(okna, () => wynik = new EntryPoint().DoModal(Przyklad(plik), plik, save));
             return wynik;
+        }
+
+        static void WybierzPodpis(Form f)
+        {
+            ComboBox cmb = Okna.Znajdz<ComboBox>(f, "cmbRodzajPodpisu");
+            cmb.SelectedIndex = cmb.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Podpis kwalifikowany");
+            Klik(f, "btnAkcja");
         }
 
         [Fact]
@@ -134,12 +146,7 @@ namespace Paka.Tests
                     .Krok(Kliknij("Utwórz e-deklarację"))
                     .Krok(Przy("Dalej >", f => Klik(f, "btnPokazXML")))
                     .Na("XMLOutput", f => { xml = Okna.Znajdz<TextBox>(f, "textBoxOutput").Text; f.Close(); })
-                    .Krok(Przy("Dalej >", f =>
-                    {
-                        ComboBox cmb = Okna.Znajdz<ComboBox>(f, "cmbRodzajPodpisu");
-                        cmb.SelectedIndex = cmb.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Podpis kwalifikowany");
-                        Klik(f, "btnAkcja");
-                    }))
+                    .Krok(Przy("Dalej >", WybierzPodpis))
                     .Krok(Kliknij("Podpisz cyfrowo"))
                     .Krok(Certyfikat.Wybierz())
                     .Krok(Kliknij("Wyślij podpisaną deklarację"))
@@ -243,6 +250,60 @@ namespace Paka.Tests
                     JupiterFeeder.trybDomyslny = JPKSupport.trybDomyslny = true;
                     JPKSupport.ukryj_testowy = false;
                 }
+            }
+        }
+
+        [Fact]
+        public void Serial_tworzy_i_podpisuje_oba_naraz_i_ostrzega_przy_roznym_stanie()
+        {
+            Certyfikat.Przygotuj();
+            using (new Stub(18081, "bramka.py"))
+            {
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+                Rozliczenie a = new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("korekta.xml"), "b.xml", "");
+                kolekcja.Add(a);
+                kolekcja.Add(b);
+                string ostrzezenie = null;
+                Okna okna = new Okna()
+                    .Na("Wizzard", f => Okna.Znajdz<CheckBox>(f, "checkBoxAll").Checked = true)
+                    .Krok(Kliknij("Utwórz e-deklarację"))
+                    .Krok(Przy("Dalej >", WybierzPodpis))
+                    .Krok(Kliknij("Podpisz cyfrowo"))
+                    .Krok(Certyfikat.Wybierz())
+                    .Krok(Przy("Wyślij podpisaną deklarację", f => { Okna.Znajdz<ListView>(f, "listView1").Items[1].Selected = false; Klik(f, "btnAkcja"); }))
+                    .Krok(Przy("Pobierz UPO", f => Okna.Znajdz<ListView>(f, "listView1").Items[1].Selected = true))
+                    .Krok(Przy(null, f => { ostrzezenie = Info(f); Klik(f, "btnAnuluj"); }));
+                Prowadz(okna, kolekcja.ShowDialog);
+                Assert.Equal(Paka.Action.Wyslana, a.feeders[0].Ostatnia_akcja);
+                Assert.Equal(Paka.Action.Podpisana, b.feeders[0].Ostatnia_akcja);
+                Assert.Contains("różny stan", ostrzezenie);
+            }
+        }
+
+        [Fact]
+        public void Bulk_tworzy_podpisuje_wysyla_zbiorczo_i_pobiera_UPO()
+        {
+            Certyfikat.Przygotuj();
+            using (new Stub(18081, "bramka.py"))
+            {
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Bulk);
+                kolekcja.Add(new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""));
+                kolekcja.Add(new Rozliczenie(Przyklad("korekta.xml"), "b.xml", ""));
+                Rozliczenie zbiorcze = new Rozliczenie(kolekcja.GetBulkMotorData("Zbiorcze(1)"), "zbiorcze", "");
+                Okna okna = new Okna()
+                    .Krok(Kliknij("Utwórz e-deklarację"))
+                    .Krok(Kliknij("Dalej >"))
+                    .Krok(Kliknij("Podpisz cyfrowo"))
+                    .Krok(Certyfikat.Wybierz())
+                    .Krok(Kliknij("Wyślij podpisaną deklarację"))
+                    .Krok(Kliknij("Pobierz UPO"))
+                    .Krok(Przy(null, f => Klik(f, "btnAnuluj")));
+                Prowadz(okna, () => new Wizzard(zbiorcze).ShowDialog());
+                JupiterFeeder zb = zbiorcze.feeders.Single(x => x != null);
+                Assert.True(zb.IsBulk());
+                Assert.Equal(2, Zapis(zb.Dane).SelectNodes("/DokumentZbiorczy/Dokument/decldata[@name='PIT37']").Count);
+                Assert.Equal(Paka.Action.PobraneUPO, zb.Ostatnia_akcja);
+                Assert.Equal("ZBIORCZE", Zapis(zb.Upo).GetElementsByTagName("KodFormularza")[0].InnerText);
             }
         }
     }
