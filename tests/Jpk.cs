@@ -11,9 +11,9 @@ namespace Paka.Tests
 {
     public class Jpk
     {
-        const string Nazwa = "JPK_VAT_1.xml";
+        const string Nazwa = "JPK_VAT_przyklad.xml";
         static readonly string Xsd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "przyklady", "jpk.xsd");
-        static readonly string Plik = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "przyklady", "jpk.xml"));
+        static readonly string Plik = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "przyklady", Nazwa));
 
         static Stub Serwis()
         {

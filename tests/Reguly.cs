@@ -73,14 +73,14 @@ namespace Paka.Tests
         {
             string xsd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "przyklady", "jpk.xsd");
             SchemaValidator sv = new SchemaValidator();
-            sv.Validate(Przyklad("jpk.xml"), xsd);
+            sv.Validate(Przyklad("JPK_VAT_przyklad.xml"), xsd);
             Assert.True(sv.m_success, sv.validation);
 
-            sv.Validate(Przyklad("jpk.xml").Replace("<K_20>115.00</K_20>", "<K_20>sto</K_20>"), xsd);
+            sv.Validate(Przyklad("JPK_VAT_przyklad.xml").Replace("<K_20>115.00</K_20>", "<K_20>sto</K_20>"), xsd);
             Assert.False(sv.m_success);
             Assert.Contains("linii 32", sv.validation);
 
-            sv.Validate(Przyklad("jpk.xml"), xsd + ".brak");
+            sv.Validate(Przyklad("JPK_VAT_przyklad.xml"), xsd + ".brak");
             Assert.False(sv.m_success);
             Assert.Contains("jpk.xsd.brak", sv.validation);
 
