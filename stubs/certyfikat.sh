@@ -10,8 +10,20 @@ cd "$dir"
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 \
   -subj "/C=PL/O=Paka/CN=Paka CA" -addext "basicConstraints=critical,CA:TRUE" \
   -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
-openssl req -newkey rsa:2048 -nodes -keyout podpis.key -out podpis.csr \
-  -subj "/C=PL/CN=JAN KOWALSKI/serialNumber=PNOPL-80010112345" 2>/dev/null
+# Mono loses the private key of a key whose private exponent or CRT values are shorter than the
+# modulus (or its half) by a byte: such a key is made again.
+pelny() {
+  openssl rsa -in podpis.key -noout -text 2>/dev/null | awk '
+    /^(privateExponent|exponent1|exponent2|coefficient):/ { f = $1; next }
+    /^[a-zA-Z]/ { f = "" }
+    f { gsub(/[ :]/, ""); h[f] = h[f] $0 }
+    END { for (k in h) { sub(/^00/, "", h[k]); n[k] = length(h[k]) }
+          exit !(n["privateExponent:"] == 512 && n["exponent1:"] == 256 && n["exponent2:"] == 256 && n["coefficient:"] == 256) }'
+}
+until [ -f podpis.key ] && pelny; do
+  openssl req -newkey rsa:2048 -nodes -keyout podpis.key -out podpis.csr \
+    -subj "/C=PL/CN=JAN KOWALSKI/serialNumber=PNOPL-80010112345" 2>/dev/null
+done
 printf "basicConstraints=CA:FALSE\nkeyUsage=critical,digitalSignature,nonRepudiation\n" > ext.cnf
 openssl x509 -req -in podpis.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out podpis.crt \
   -days 730 -extfile ext.cnf 2>/dev/null
