@@ -685,8 +685,8 @@ namespace Paka
 
 			try
 			{
-                // The setting is process-wide and replaces the default protocol list. It stays in
-                // force for later requests, PobierzUPO included.
+                // The setting is process-wide and replaces the default protocol list. PobierzUPO
+                // sets it too, as a UPO may be fetched in a session that sent nothing.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
 				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+(feeder.IsBulk() ? "" : "/uslugi/dokumenty")+"?wsdl");
@@ -783,6 +783,7 @@ namespace Paka
 
 			try
 			{
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 				HttpWebRequest httpWReq=(HttpWebRequest)WebRequest.Create(Url+(feeder.IsBulk() ? "" : "/uslugi/dokumenty")+"?wsdl");
 
 				httpWReq.ContentType="application/soap+xml";
@@ -866,7 +867,7 @@ namespace Paka
 			catch (Exception e)
 			{
 				MessageBox.Show(e.ToString());
-				return "nic1";
+				return "";
 			}
 			
 			try
@@ -881,15 +882,15 @@ namespace Paka
 			catch (Exception e)
 			{
 				MessageBox.Show(e.ToString());
-				return null;
+				return "";
 			}
 			
 			return docOut.InnerXml;
 		}
 		/// <summary>
-		/// Returns "" only when the input does not parse, which callers treat as an error. Returns
-		/// the input unchanged when there is no reason or when an ORD-ZU attachment is already
-		/// present. Otherwise the attachment is added.
+		/// Returns "" when the input does not parse or the attachment cannot be made, which callers
+		/// treat as an error. Returns the input unchanged when there is no reason or when an ORD-ZU
+		/// attachment is already present. Otherwise the attachment is added.
 		/// </summary>
 		private	string Korekta(string dane_in, string przyczyna)
 		{
@@ -952,7 +953,10 @@ namespace Paka
 				}
 			}
 			//2.
-			docZalaczniki.InnerXml = docZalaczniki.InnerXml + WezelKorekta(przyczyna_korekty);
+			string zalacznik = WezelKorekta(przyczyna_korekty);
+			if (zalacznik.Length == 0)
+				return "";
+			docZalaczniki.InnerXml = docZalaczniki.InnerXml + zalacznik;
 			return doc.InnerXml;
 		}
 
@@ -1075,12 +1079,13 @@ namespace Paka
 			return r.Match(number).Success;
 		}
 		/// <summary>
-		/// Uses CurrentUICulture and only the first character of its separator.
+		/// Uses CurrentCulture (the regional number format) and only the first character of its
+		/// separator.
 		/// </summary>
 		public static char DecimalSeparator()
 		{
 			char ds;
-			CultureInfo ci = CultureInfo.CurrentUICulture;
+			CultureInfo ci = CultureInfo.CurrentCulture;
 			NumberFormatInfo ni = (NumberFormatInfo)ci.NumberFormat.Clone();
 			ds = ni.NumberDecimalSeparator.ToCharArray()[0];
 			return ds;

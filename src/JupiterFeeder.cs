@@ -305,9 +305,8 @@ namespace Paka
 
             if (podatnik == null || podatnik == "" || podatnik.Trim() == "")
             {
-                // nazwa can be null after Init, and IndexOf would then throw; Init sets nazwa
-                // before calling this.
-                if (nazwa.IndexOf("małżonka") >= 0)
+                // Init sets nazwa before calling this; an empty form name is null there.
+                if (nazwa != null && nazwa.IndexOf("małżonka") >= 0)
                     podatnik = GetNodeValue(declNode, "var[@name='fMalzonek_Imie']") + " " + GetNodeValue(declNode, "var[@name='fMalzonek_Nazwisko']");
 
                 if (podatnik == null || podatnik == "" || podatnik.Trim() == "")

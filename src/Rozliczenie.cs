@@ -132,13 +132,15 @@ namespace Paka{
 						id_deklar_arr.Add (reader.GetInt32 (2).ToString ());
 					}
 				}
+				if (xmlStr == "")
+					throw new Exception ("Nie znaleziono rozliczenia o id " + id);
 			}
 			catch (Exception ex){
 				string msg = "Przechwycono wyjątek " + ex.GetType ().ToString () + " o treści:\n" + ex.Message;
 				System.Windows.Forms.MessageBox.Show (msg, "Uwaga", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				// On a query error the object is left with no feeders and empty XML, and the dates
-				// and person stay unset.
-				return;
+				// A query error or a missing settlement is shown and passed on to the caller, so no
+				// half-built object is returned.
+				throw;
 			}
 			finally{
 				if (reader != null && !reader.IsClosed)

@@ -197,9 +197,9 @@ namespace Paka
         {
 
 
-            // Only keys exposed as RSACryptoServiceProvider work here; any other key type makes
-            // this cast throw, and Sign does not catch it.
-            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)Certificate.PrivateKey;
+            // Any RSA key works here, a CNG one included; a key of another type gives null, so
+            // ComputeSignature fails in Sign and Sign returns null.
+            RSA rsaKey = Certificate.GetRSAPrivateKey();
             xadesSignedXml.SigningKey = rsaKey;
 
             // Dodanie informacje do KeyInfo

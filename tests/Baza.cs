@@ -97,17 +97,17 @@ namespace Paka.Tests
         }
 
         [Fact]
-        public void Odrzucone_zapytanie_pokazuje_komunikat_i_zostawia_bez_deklaracji()
+        public void Odrzucone_zapytanie_lub_brak_rozliczenia_pokazuje_komunikat_i_zglasza_wyjatek()
         {
             using (new Stub(14330, "sqlserver.py"))
             using (SqlConnection conn = new SqlConnection(Polaczenie))
             {
                 conn.Open();
-                Rozliczenie r = null;
                 Okna okna = new Okna();
-                okna.Prowadz(() => r = new Rozliczenie("1 or 1=1", conn));
-                Assert.Null(r.feeders);
-                Assert.True(okna.Komunikaty.Count == 1 && okna.Komunikaty[0].StartsWith("Uwaga: ") && okna.Komunikaty[0].Contains("SqlException") && okna.Komunikaty[0].Contains("Conversion failed when converting the nvarchar value '1 or 1=1' to data type int."), string.Join("\n", okna.Komunikaty));
+                okna.Prowadz(() => Assert.Throws<SqlException>(() => new Rozliczenie("1 or 1=1", conn)));
+                okna.Prowadz(() => Assert.Throws<Exception>(() => new Rozliczenie("99", conn)));
+                Assert.True(okna.Komunikaty.Count == 2 && okna.Komunikaty[0].StartsWith("Uwaga: ") && okna.Komunikaty[0].Contains("SqlException") && okna.Komunikaty[0].Contains("Conversion failed when converting the nvarchar value '1 or 1=1' to data type int."), string.Join("\n", okna.Komunikaty));
+                Assert.Contains("Nie znaleziono rozliczenia o id 99", okna.Komunikaty[1]);
             }
         }
     }

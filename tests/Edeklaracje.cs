@@ -133,6 +133,21 @@ namespace Paka.Tests
             Assert.Equal("Zalaczniki", zal.LocalName);
             Assert.StartsWith("ORD-ZU", zal.FirstChild.InnerText);
             Assert.Contains("poprawionej informacji PIT-11", zal.InnerText);
+
+            // Without the attachment's stylesheet the correction is not created.
+            string xsl = Path.Combine(Application.StartupPath, "xsl", "ORD-ZU(2).xsl");
+            File.Move(xsl, xsl + ".brak");
+            try
+            {
+                Okna okna = new Okna();
+                okna.Prowadz(() => save = new EntryPoint().Create(Przyklad("korekta.xml"), "korekta.xml", ""));
+                Assert.Null(save);
+                Assert.Contains("ORD-ZU(2).xsl", okna.Komunikaty[0]);
+            }
+            finally
+            {
+                File.Move(xsl + ".brak", xsl);
+            }
         }
 
         [Fact]

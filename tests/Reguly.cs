@@ -48,6 +48,10 @@ namespace Paka.Tests
             Assert.Equal(Paka.Action.Utworzona, r2.feeders[0].Ostatnia_akcja);
             Assert.Equal("<Deklaracja/>", r2.feeders[0].Dane);
             Assert.Equal(save, r2.XmlSaveStr);
+
+            // A declaration with an empty form name and no taxpayer takes the payer's name.
+            string bezNazw = Przyklad("rozliczenie.xml").Replace(">PIT-37<", "><").Replace(">OF<", "><").Replace("fPodatnik_Imie\" type=\"text\">JAN", "fPlatnik_Nazwa\">FIRMA");
+            Assert.Equal("FIRMA", new Rozliczenie(bezNazw, "a.xml", "").feeders[0].podatnik);
         }
 
         [Fact]
