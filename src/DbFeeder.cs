@@ -100,9 +100,9 @@ namespace Paka
 			}
 			catch (System.Exception einner)
 			{
-				// On a read error the Wysylka below is still built, with whatever fields are still
-				// null.
+				// On a read error no Wysylka is built from the fields left null.
 				MessageBox.Show(einner.ToString());
+				return;
 			}
 			finally
 			{
@@ -128,12 +128,13 @@ namespace Paka
 		public override bool Autoryzuj(string daneaut)
 		{
 			// Every override runs the base state change first and saves only afterwards, so the
-			// database always gets the new state even when the base returns false.
+			// database always gets the new state even when the base returns false; a failed save
+			// makes the result false.
 			bool done = base.Autoryzuj (daneaut);
 			// Authorizing replaces a digital signature, so the signed flag is cleared before
 			// saving.
 			this.podpis_cyfrowy = false;
-			this.ZapiszDoBazy();
+			done = this.ZapiszDoBazy() && done;
 			return done;
 		}
 
@@ -143,7 +144,7 @@ namespace Paka
 		public override bool PobierzUPO(string statusNr, string statusOpis, string upo)
 		{
 			bool done = base.PobierzUPO (statusNr, statusOpis, upo);
-			this.ZapiszDoBazy();
+			done = this.ZapiszDoBazy() && done;
 			return done;
 		}
 
@@ -154,7 +155,7 @@ namespace Paka
 		{
 			bool done = base.Podpisz (danepodpisane);
 			this.podpis_cyfrowy = true;
-			this.ZapiszDoBazy();
+			done = this.ZapiszDoBazy() && done;
 			return done;
 		}
 	
@@ -164,7 +165,7 @@ namespace Paka
 		public override bool Utworz(string daneutw)
 		{
 			bool done = base.Utworz (daneutw);
-			this.ZapiszDoBazy();
+			done = this.ZapiszDoBazy() && done;
 			return done;
 		}
 	
@@ -174,7 +175,7 @@ namespace Paka
 		public override bool Wyslij(string nrRef, string statusNr, string statusOpis)
 		{
 			bool done = base.Wyslij (nrRef, statusNr, statusOpis);
-			this.ZapiszDoBazy();
+			done = this.ZapiszDoBazy() && done;
 			return done;
 		}
 

@@ -47,6 +47,7 @@ namespace Paka
             
             Wizzard wizzard = new Wizzard(rozliczenie, SchemaPath);
             wizzard.ShowDialog();
+            wizzard.Dispose();
 
             return rozliczenie.XmlSaveStr;
         }
@@ -77,6 +78,7 @@ namespace Paka
             {
                 Wizzard wizzard = new Wizzard(rozliczenie);
                 wizzard.ShowDialog();
+                wizzard.Dispose();
             }
             else
             {

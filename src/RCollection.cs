@@ -46,9 +46,9 @@ namespace Paka{
 		string GetBulkName(){
 			int count = list.Count;
 			// Polish plural: counts ending in 2, 3 or 4 take "deklaracje", others "deklaracji" (3
-			// -> "3 deklaracje", 5 -> "5 deklaracji"); 12-14 also end in 2-4 and get "deklaracje".
+			// -> "3 deklaracje", 5 -> "5 deklaracji"); 12-14 end in 2-4 but get "deklaracji".
 			int mod = count % 10; // modulo
-			if (mod == 2 || mod == 3 || mod == 4)
+			if ((mod == 2 || mod == 3 || mod == 4) && (count % 100 < 12 || count % 100 > 14))
 				return count.ToString () + " deklaracje";
 			return count.ToString () + " deklaracji";
 		}

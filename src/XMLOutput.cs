@@ -332,6 +332,7 @@ namespace Paka
 			}
 			catch (System.Exception)
 			{
+				sw.Close();
 				// Any load or transform error ends here with the stylesheet path, so a missing
 				// file and a malformed UPO give the same message.
 				MessageBox.Show("Błąd przetwarzania/brak pliku: " + xslt, "Błąd");
