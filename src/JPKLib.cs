@@ -62,8 +62,8 @@ namespace Paka
 
         /// <summary>
         /// Runs the whole submission in a fixed order: each step reads state left by the one before
-        /// it. Any exception stops the chain and returns false with the message discarded. Returns
-        /// true once the steps have run.
+        /// it. A step that fails, or any exception, stops the chain and returns false (the
+        /// exception's message is discarded). Returns true once every step has succeeded.
         /// </summary>
         public bool ProcessJPK()
         {
@@ -71,43 +71,51 @@ namespace Paka
             {
                 //zapisywanie JPK_content_txt (opcjonalnie)
 
-                System.IO.File.WriteAllText("support.JPK_content_txt", support.JPK_content_txt);
+                ZapiszOpcjonalnie("support.JPK_content_txt", support.JPK_content_txt);
 
                 //generowanie jednorazowego klucza AES
-                GenerateOneTime256BitKey();
+                if (!GenerateOneTime256BitKey())
+                    return false;
                 //tworzenie zaszyfrowanego pliku JPK (długość i MD5 trafiają do pliku Init)
-                CreateEncryptedJPK();
+                if (!CreateEncryptedJPK())
+                    return false;
                 //tworzenie pliku Init
-                CreateInitUpload();
+                if (!CreateInitUpload())
+                    return false;
 
                 //zapisywanie InitUploadXML (opcjonalnie)
-                System.IO.File.WriteAllText("support.InitUploadXML", support.InitUploadXML.InnerXml);
+                ZapiszOpcjonalnie("support.InitUploadXML", support.InitUploadXML.InnerXml);
 
                 //podpisywanie pliku Init (pliki xml)
-                Sign(false);
+                if (!Sign(false))
+                    return false;
 
                 //zapisywanie InitUploadTxtSigned (opcjonalnie)
-                System.IO.File.WriteAllText("support.InitUploadTxtSigned", support.InitUploadTxtSigned);
+                ZapiszOpcjonalnie("support.InitUploadTxtSigned", support.InitUploadTxtSigned);
 
 
 
                 //pytanie do API Ministerstwa Finansów
-                InitUploadSigned();
+                if (!InitUploadSigned())
+                    return false;
 
                 //zapisywanie InitUploadXMLResponse (opcjonalnie)
-                System.IO.File.WriteAllText("support.InitUploadXMLResponse.InnerXml", support.InitUploadXMLResponse.InnerXml);
+                ZapiszOpcjonalnie("support.InitUploadXMLResponse.InnerXml", support.InitUploadXMLResponse.InnerXml);
 
                 // Uploads the encrypted bytes to the Url, Method and HeaderList given in the
                 // InitUploadSigned reply.
-                PutBlob();
+                if (!PutBlob())
+                    return false;
 
                 // Reports the uploaded blob name under the ReferenceNumber; sent only after the
                 // PUT, because it refers to the blob that PUT created.
-                FinishUpload();
+                if (!FinishUpload())
+                    return false;
 
                 // Queries processing state once, right after FinishUpload; nothing here waits or
                 // retries.
-                Status();
+                if (!Status())
+                    return false;
             }
             catch (Exception e)
             {
@@ -116,6 +124,21 @@ namespace Paka
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Zapisuje dokument pośredni w bieżącym katalogu (opcjonalnie): błąd zapisu nie przerywa
+        /// wysyłki.
+        /// </summary>
+        private static void ZapiszOpcjonalnie(string plik, string tresc)
+        {
+            try
+            {
+                System.IO.File.WriteAllText(plik, tresc);
+            }
+            catch (Exception)
+            {
+            }
         }
 
 
@@ -713,7 +736,7 @@ namespace Paka
                                                 + "\" ]}");
             XmlDocument xmlFinishUploadResponse = new XmlDocument();
             // JSON body; the reply is parsed by PerformRequest like any other.
-            xmlFinishUploadResponse = PerformRequest(Url + "//FinishUpload", "POST", "application/json; encoding='utf-8'", request, null);
+            xmlFinishUploadResponse = PerformRequest(Url + "/FinishUpload", "POST", "application/json; encoding='utf-8'", request, null);
 
             if (!support.FinishUpload(xmlFinishUploadResponse))
             {
@@ -928,9 +951,8 @@ namespace Paka
             }
             catch (Exception)
             {
-                // Any failure returns null instead of throwing, so the caller gets null rather
-                // than bytes.
-                return null;
+                // Any failure reaches CreateEncryptedJPK, which shows it and returns false.
+                throw;
             }
         }
 

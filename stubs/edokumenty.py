@@ -7,7 +7,7 @@ its blob storage, on 127.0.0.1:18082, for the environments /testowa and /robocza
   certificate in KeyInfo; or the ePUAP stand-in's Trusted Profile signature: its value is
   recomputed). Answers ReferenceNumber and RequestToUploadFileList (the blob to PUT here).
 - PUT /blob/{env}/{name}: keeps the body when its length and MD5 are those declared.
-- POST /{env}/api/Storage//FinishUpload: every named blob must have been uploaded.
+- POST /{env}/api/Storage/FinishUpload: every named blob must have been uploaded.
 - GET /{env}/api/Storage/Status/{ReferenceNumber}: code 200 with the UPO after FinishUpload.
 
 Its data (sessions.json and the blobs) lives in the folder given as the first argument
@@ -220,7 +220,7 @@ class Obsluga(BaseHTTPRequestHandler):
             return self.odpowiedz(200, {'ReferenceNumber': ref, 'TimeoutInSec': 900, 'RequestToUploadFileList': [{
                 'BlobName': blob, 'FileName': nazwa, 'Url': 'http://127.0.0.1:%d/blob/%s/%s' % (PORT, env, blob),
                 'Method': 'PUT', 'HeaderList': [{'Key': 'Content-MD5', 'Value': md5}, {'Key': 'x-ms-blob-type', 'Value': 'BlockBlob'}]}]})
-        if reszta == 'api/Storage//FinishUpload':
+        if reszta == 'api/Storage/FinishUpload':
             try:
                 zadanie = json.loads(tresc)
                 ref, bloby = zadanie['ReferenceNumber'], zadanie['AzureBlobNameList']

@@ -225,11 +225,27 @@ namespace Paka.Tests
                 JPKSupport s = new JPKSupport(Plik, Nazwa, "");
                 JPKLib.xlib = null;
                 bool wynik = false;
+                // An intermediate document that cannot be written does not stop the submission.
+                string zajety = Path.GetFullPath("support.InitUploadXMLResponse.InnerXml");
+                File.Delete(zajety);
+                Directory.CreateDirectory(zajety);
                 Okna okna = new Okna().Krok(Certyfikat.Wybierz());
-                okna.Prowadz(() => wynik = s.Processor.ProcessJPK());
+                try
+                {
+                    okna.Prowadz(() => wynik = s.Processor.ProcessJPK());
+                }
+                finally
+                {
+                    Directory.Delete(zajety);
+                }
                 Assert.True(wynik, string.Join("\n", okna.Komunikaty));
                 Assert.Equal(Paka.Action.PobraneUPO, s.Ostatnia_akcja);
                 Assert.Contains("<NumerReferencyjny>" + s.Ostatnia_wysylka.numer_referencyjny + "</NumerReferencyjny>", s.GetUpoValJPK());
+
+                // Signing cancelled: the chain stops there, though the earlier signed init is still held.
+                JPKLib.xlib = null;
+                new Okna().Na("X509Certificate2UI", f => Okna.Kliknij(f, "anuluj")).Prowadz(() => wynik = s.Processor.ProcessJPK());
+                Assert.False(wynik);
             }
         }
 
