@@ -36,6 +36,7 @@ namespace Paka{
 				throw new Exception ("Incorrect collection type");
 			Wizzard wiz = new Wizzard (list.ToArray());
 			wiz.ShowDialog ();
+			wiz.Dispose ();
 
 		}
 
