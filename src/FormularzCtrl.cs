@@ -451,8 +451,8 @@ namespace Paka
             chkTryb.Visible =   str_step == Steps.Signed || str_step == Steps.SendSignedError
                              || str_step == Steps.Authorized || str_step == Steps.SendAuthError;
             // Assigning CheckState can raise CheckedChanged, which writes Tryb_roboczy back to
-            // every feeder. The value written equals the current one except when the state was
-            // Indeterminate.
+            // every feeder. The value written equals the current one, and Indeterminate writes
+            // nothing.
             chkTryb.CheckState = GetCheckState();
 
             // Labels[0] goes to the main action, Labels[1] to the panel button, and Labels[2] to
@@ -841,10 +841,12 @@ namespace Paka
 
         /// <summary>
         /// The box is labelled test mode, so checked means Tryb_roboczy false for every selected
-        /// feeder.
+        /// feeder. Indeterminate only shows feeders in mixed modes, so it changes none of them.
         /// </summary>
         private void chkTryb_CheckedChanged(object sender, System.EventArgs e)
         {
+            if (chkTryb.CheckState == CheckState.Indeterminate)
+                return;
             bool tryb = chkTryb.Checked;
             foreach (JupiterFeeder feeder in feeders)
             {

@@ -1072,7 +1072,9 @@ namespace Paka
 
         private void chkTryb_CheckedChanged(object sender, EventArgs e)
         {
-            // Checked means test mode, which is the opposite of Tryb_roboczy.
+            // Checked means test mode, which is the opposite of Tryb_roboczy. Indeterminate only
+            // shows feeders in mixed modes, so it changes none of them.
+            if (chkTryb.CheckState == CheckState.Indeterminate) return;
             bool tryb = chkTryb.Checked;
             if (support != null)
             {

@@ -281,6 +281,25 @@ namespace Paka.Tests
         }
 
         [Fact]
+        public void Zaznaczenie_obu_w_roznych_trybach_nie_zmienia_trybow()
+        {
+            Rozliczenie a = new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("korekta.xml"), "b.xml", "");
+            foreach (Rozliczenie r in new[] { a, b })
+                Assert.True(r.feeders[0].Processor.UtworzEdeklaracje() && r.feeders[0].Processor.Autoryzuj(Dobra));
+            a.feeders[0].Tryb_roboczy = false;
+            RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+            kolekcja.Add(a);
+            kolekcja.Add(b);
+            Okna okna = new Okna()
+                .Na("Wizzard", f => Okna.Znajdz<CheckBox>(f, "checkBoxAll").Checked = true)
+                .Krok(Przy("Wyślij autoryzowaną deklarację", f => Klik(f, "btnAnuluj")));
+            Prowadz(okna, kolekcja.ShowDialog);
+            new FormularzCtrl().Feeders = new[] { a.feeders[0], b.feeders[0] };
+            Assert.False(a.feeders[0].Tryb_roboczy);
+            Assert.True(b.feeders[0].Tryb_roboczy);
+        }
+
+        [Fact]
         public void Bulk_tworzy_podpisuje_wysyla_zbiorczo_i_pobiera_UPO()
         {
             Certyfikat.Przygotuj();
