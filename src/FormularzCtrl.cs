@@ -682,9 +682,8 @@ namespace Paka
                         {
                             if (feeder.Ostatnia_wysylka.Upo != null && feeder.Tryb_roboczy == false)
                             {
-                                // Working mode is switched on before the kind check finishes.
-                                // Feeders visited before a mismatch keep Tryb_roboczy set to true.
-                                feeder.Tryb_roboczy = true;
+                                // Working mode is switched on only after every feeder passed the
+                                // checks, so a refused resend leaves every mode as it was.
                                 if (feeder.podpis_cyfrowy)
                                 {
                                     if (targetAction == Action.None || targetAction == Action.Podpisana)
@@ -712,6 +711,9 @@ namespace Paka
                                 break;
                             }
                         }
+                        if (targetAction != Action.None)
+                            foreach (JupiterFeeder feeder in feeders)
+                                feeder.Tryb_roboczy = true;
                         if (targetAction == Action.Podpisana)
                             RunActionOnAll(Action.Podpisana, true, Steps.SendSignedError, Steps.Sent);
                         else if (targetAction == Action.Autoryzowana)

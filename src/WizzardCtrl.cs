@@ -833,11 +833,10 @@ namespace Paka
                     Action action = Action.None;
                     foreach (JupiterFeeder feeder in feeders)
                     {
-                        // Feeders are switched to working mode while this loop runs. If a later
-                        // feeder breaks the loop, the earlier ones stay switched.
+                        // Feeders are switched to working mode only after this loop accepts all
+                        // of them, so a refused resend leaves every mode as it was.
                         if (feeder.Ostatnia_wysylka.Upo != null && !feeder.Tryb_roboczy)
                         {
-                            feeder.Tryb_roboczy = true;
                             if (feeder.podpis_cyfrowy)
                             {
                                 if (action == Action.None || action == Action.Podpisana)
@@ -865,6 +864,9 @@ namespace Paka
                             break;
                         }
                     }
+                    if (action != Action.None)
+                        foreach (JupiterFeeder feeder in feeders)
+                            feeder.Tryb_roboczy = true;
                     if (action == Action.Podpisana)
                     {
                         commonAction = Action.Podpisana;

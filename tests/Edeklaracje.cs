@@ -300,6 +300,32 @@ namespace Paka.Tests
         }
 
         [Fact]
+        public void Odmowa_ponownej_wysylki_nie_przelacza_trybu()
+        {
+            Certyfikat.Przygotuj();
+            using (new Stub(18081, "bramka.py"))
+            {
+                Rozliczenie a = new Rozliczenie(Przyklad("korekta.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("rozliczenie.xml"), "b.xml", "");
+                EdProcessor pa = a.feeders[0].Processor, pb = b.feeders[0].Processor;
+                a.feeders[0].Tryb_roboczy = b.feeders[0].Tryb_roboczy = false;
+                bool gotowe = false;
+                new Okna().Krok(Certyfikat.Wybierz()).Prowadz(() => gotowe = pa.UtworzEdeklaracje() && pa.PodpiszEdeklaracje() && pa.SendSignedDoc() && pa.PobierzUPO()
+                    && pb.UtworzEdeklaracje() && pb.Autoryzuj(Dobra) && pb.SendUnsignedDoc() && pb.PobierzUPO());
+                Assert.True(gotowe);
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+                kolekcja.Add(a);
+                kolekcja.Add(b);
+                Okna okna = new Okna();
+                okna.Na("Wizzard", f => Okna.Znajdz<CheckBox>(f, "checkBoxAll").Checked = true)
+                    .Krok(Kliknij("Wyślij w trybie roboczym"))
+                    .Krok(formy => okna.Komunikaty.Count > 0 && Przy("Wyślij w trybie roboczym", f => Klik(f, "btnAnuluj"))(formy));
+                Prowadz(okna, kolekcja.ShowDialog);
+                Assert.Contains("różny stan", okna.Komunikaty[0]);
+                Assert.False(a.feeders[0].Tryb_roboczy);
+            }
+        }
+
+        [Fact]
         public void Bulk_tworzy_podpisuje_wysyla_zbiorczo_i_pobiera_UPO()
         {
             Certyfikat.Przygotuj();
