@@ -47,7 +47,8 @@ namespace Paka
         /// <summary>
         /// Setting Feeders redraws the wizard and rebuilds the signature-type list. The list
         /// depends on czy_autoryzacja, which PrepareWizzard sets through SetStep, so the order of
-        /// these calls matters.
+        /// these calls matters. The list is unlocked first, as the "414" lock in SetStep holds
+        /// only for the selection it was set for.
         /// </summary>
         internal JupiterFeeder[] Feeders
         {
@@ -58,6 +59,7 @@ namespace Paka
             set
             {
                 feeders = value;
+                cmbRodzajPodpisu.Enabled = true;
                 PrepareWizzard();
                 FillRodzajPodpisu();
             }

@@ -326,6 +326,34 @@ namespace Paka.Tests
         }
 
         [Fact]
+        public void Blokada_rodzaju_podpisu_po_414_nie_przechodzi_na_inny_wybor()
+        {
+            using (new Stub(18081, "bramka.py"))
+            {
+                Rozliczenie a = new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("korekta.xml"), "b.xml", "");
+                EdProcessor pa = a.feeders[0].Processor;
+                Assert.True(pa.UtworzEdeklaracje() && pa.Autoryzuj("1000.00") && pa.SendUnsignedDoc() && !pa.PobierzUPO() && b.feeders[0].Processor.UtworzEdeklaracje());
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+                kolekcja.Add(a);
+                kolekcja.Add(b);
+                bool wlaczony = false;
+                Okna okna = new Okna()
+                    .Na("Wizzard", f =>
+                    {
+                        ListView lista = Okna.Znajdz<ListView>(f, "listView1");
+                        lista.Items[0].Selected = true;
+                        lista.Items[0].Selected = false;
+                        lista.Items[1].Selected = true;
+                        ComboBox cmb = Okna.Znajdz<ComboBox>(f, "cmbRodzajPodpisu");
+                        wlaczony = cmb.Visible && cmb.Enabled;
+                        Klik(f, "btnAnuluj");
+                    });
+                Prowadz(okna, kolekcja.ShowDialog);
+                Assert.True(wlaczony);
+            }
+        }
+
+        [Fact]
         public void Bulk_tworzy_podpisuje_wysyla_zbiorczo_i_pobiera_UPO()
         {
             Certyfikat.Przygotuj();
