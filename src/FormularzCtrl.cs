@@ -638,6 +638,10 @@ namespace Paka
                     return;
                 }
             }
+            // PobraneUPO without a stored UPO is shown as Sent or UpoError, whose "Pobierz UPO"
+            // fetches the UPO again.
+            if (action == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError))
+                action = Action.Wyslana;
             switch (action)
             {
                 case Action.Nowa:

@@ -781,11 +781,16 @@ namespace Paka
             else
             {
                 Action action = support.Ostatnia_akcja;
+                // As below, the Sent and UpoError steps of PobraneUPO fetch the UPO again.
+                if (action == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError)) action = Action.Wyslana;
                 AkcjaClickJPK(action);
                 Cursor = Cursors.Default;
                 return;
             }
             Action commonAction = feeders[0].Ostatnia_akcja;
+            // PobraneUPO without a stored UPO is shown as Sent or UpoError, whose "Pobierz UPO"
+            // fetches the UPO again.
+            if (commonAction == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError)) commonAction = Action.Wyslana;
             switch (commonAction)
             {
                 case Action.Nowa:

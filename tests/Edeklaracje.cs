@@ -206,6 +206,19 @@ namespace Paka.Tests
         }
 
         [Fact]
+        public void Zlozona_bez_zapisanej_wysylki_Pobierz_UPO_siega_po_UPO()
+        {
+            string save = new EntryPoint().Create(Przyklad("rozliczenie.xml"), "rozliczenie.xml", "").Replace(">Utworzona<", ">Złożona<");
+            string info = null;
+            Okna okna = new Okna()
+                .Krok(Kliknij("Pobierz UPO"))
+                .Krok(Przy("Pobierz UPO", f => { info = Info(f); Klik(f, "btnAnuluj"); }));
+            DoModal(okna, "rozliczenie.xml", save);
+            Assert.Contains("Błąd pobierania numeru referencyjnego.", okna.Komunikaty.Single());
+            Assert.Contains("Błąd pobrania UPO", info);
+        }
+
+        [Fact]
         public void GetUpoVal_numer_referencyjny_i_data_wystawienia()
         {
             using (new Stub(18081, "bramka.py"))
