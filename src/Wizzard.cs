@@ -290,7 +290,7 @@ namespace Paka
 						ListViewItem.ListViewSubItem subitem=item.SubItems.Add("testowy");
 						subitem.ForeColor=Color.Red;
 					}
-					item.SubItems.Add(support.DataKontekstowa);
+					item.SubItems.Add(support.data_wytworzenia);
 					item.SubItems.Add(support.OstatniaAkcjaOpis);
 				}
 			}

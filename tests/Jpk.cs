@@ -73,12 +73,13 @@ namespace Paka.Tests
         [Fact]
         public void Weryfikacja_przyklad_przechodzi_a_blad_ma_numer_linii()
         {
-            string save = null;
+            string save = null, data = null;
             Okna okna = new Okna()
                 .Krok(Gdy("Utworzono plik JPK", "Dalej >", Klik("btnAkcja")))
-                .Krok(Gdy("Zweryfikowano", "Dalej >", f => f.Close()));
+                .Krok(Gdy("Zweryfikowano", "Dalej >", f => { data = Okna.Znajdz<ListView>(f, "listView1").Items[0].SubItems[6].Text; f.Close(); }));
             okna.Prowadz(() => save = new EntryPoint().DoModalJPK(Plik, Nazwa, "", Xsd));
             Assert.Equal("Zweryfikowany", Wezel(save, "//StatusElfina"));
+            Assert.Equal(Wezel(Plik, "//*[local-name()='DataWytworzeniaJPK']"), data);
 
             string info = null, zapisany = Path.Combine(Path.GetTempPath(), "paka-" + Guid.NewGuid().ToString("N") + ".xml");
             okna = new Okna()
