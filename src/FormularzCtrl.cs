@@ -623,7 +623,7 @@ namespace Paka
 
         /// <summary>
         /// Dispatches the main button from the shared last action of the selection. The wait cursor
-        /// is reset only at the end, so the early returns leave it set.
+        /// is reset at the end and before the early return.
         /// </summary>
         private void btnAkcja_Click(object sender, System.EventArgs e)
         {
@@ -635,6 +635,7 @@ namespace Paka
                 {
                     MessageBox.Show("Nie można wykonać akcji, ponieważ wybrane rozliczenia mają różny stan");
                     PrepareWizzard();
+                    Cursor = Cursors.Default;
                     return;
                 }
             }
@@ -836,6 +837,7 @@ namespace Paka
             Cursor = Cursors.WaitCursor;
             XMLOutput xml_out = new XMLOutput(feeders[0]);
             xml_out.ShowDialog();
+            xml_out.Dispose();
             Cursor = Cursors.Default;
         }
 

@@ -774,6 +774,7 @@ namespace Paka
                     {
                         MessageBox.Show("Nie można wykonać akcji, ponieważ wybrane rozliczenia mają różny stan");
                         PrepareWizzard();
+                        Cursor = Cursors.Default;
                         return;
                     }
                 }
@@ -1070,11 +1071,13 @@ namespace Paka
             {
                 XMLOutput xoutput = new XMLOutput(feeders[0]);
                 xoutput.ShowDialog();
+                xoutput.Dispose();
             }
             else
             {
                 XMLOutput xoutput = new XMLOutput(support);
                 xoutput.ShowDialog();
+                xoutput.Dispose();
             }
             Cursor = Cursors.Default;
         }
