@@ -451,8 +451,8 @@ namespace Paka
             chkTryb.Visible =   str_step == Steps.Signed || str_step == Steps.SendSignedError
                              || str_step == Steps.Authorized || str_step == Steps.SendAuthError;
             // Assigning CheckState can raise CheckedChanged, which writes Tryb_roboczy back to
-            // every feeder. The value written equals the current one except when the state was
-            // Indeterminate.
+            // every feeder. The value written equals the current one, and Indeterminate writes
+            // nothing.
             chkTryb.CheckState = GetCheckState();
 
             // Labels[0] goes to the main action, Labels[1] to the panel button, and Labels[2] to
@@ -623,7 +623,7 @@ namespace Paka
 
         /// <summary>
         /// Dispatches the main button from the shared last action of the selection. The wait cursor
-        /// is reset only at the end, so the early returns leave it set.
+        /// is reset at the end and before the early return.
         /// </summary>
         private void btnAkcja_Click(object sender, System.EventArgs e)
         {
@@ -635,9 +635,14 @@ namespace Paka
                 {
                     MessageBox.Show("Nie można wykonać akcji, ponieważ wybrane rozliczenia mają różny stan");
                     PrepareWizzard();
+                    Cursor = Cursors.Default;
                     return;
                 }
             }
+            // PobraneUPO without a stored UPO is shown as Sent or UpoError, whose "Pobierz UPO"
+            // fetches the UPO again.
+            if (action == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError))
+                action = Action.Wyslana;
             switch (action)
             {
                 case Action.Nowa:
@@ -682,9 +687,8 @@ namespace Paka
                         {
                             if (feeder.Ostatnia_wysylka.Upo != null && feeder.Tryb_roboczy == false)
                             {
-                                // Working mode is switched on before the kind check finishes.
-                                // Feeders visited before a mismatch keep Tryb_roboczy set to true.
-                                feeder.Tryb_roboczy = true;
+                                // Working mode is switched on only after every feeder passed the
+                                // checks, so a refused resend leaves every mode as it was.
                                 if (feeder.podpis_cyfrowy)
                                 {
                                     if (targetAction == Action.None || targetAction == Action.Podpisana)
@@ -712,6 +716,9 @@ namespace Paka
                                 break;
                             }
                         }
+                        if (targetAction != Action.None)
+                            foreach (JupiterFeeder feeder in feeders)
+                                feeder.Tryb_roboczy = true;
                         if (targetAction == Action.Podpisana)
                             RunActionOnAll(Action.Podpisana, true, Steps.SendSignedError, Steps.Sent);
                         else if (targetAction == Action.Autoryzowana)
@@ -830,6 +837,7 @@ namespace Paka
             Cursor = Cursors.WaitCursor;
             XMLOutput xml_out = new XMLOutput(feeders[0]);
             xml_out.ShowDialog();
+            xml_out.Dispose();
             Cursor = Cursors.Default;
         }
 
@@ -841,10 +849,12 @@ namespace Paka
 
         /// <summary>
         /// The box is labelled test mode, so checked means Tryb_roboczy false for every selected
-        /// feeder.
+        /// feeder. Indeterminate only shows feeders in mixed modes, so it changes none of them.
         /// </summary>
         private void chkTryb_CheckedChanged(object sender, System.EventArgs e)
         {
+            if (chkTryb.CheckState == CheckState.Indeterminate)
+                return;
             bool tryb = chkTryb.Checked;
             foreach (JupiterFeeder feeder in feeders)
             {

@@ -47,7 +47,8 @@ namespace Paka
         /// <summary>
         /// Setting Feeders redraws the wizard and rebuilds the signature-type list. The list
         /// depends on czy_autoryzacja, which PrepareWizzard sets through SetStep, so the order of
-        /// these calls matters.
+        /// these calls matters. The list is unlocked first, as the "414" lock in SetStep holds
+        /// only for the selection it was set for.
         /// </summary>
         internal JupiterFeeder[] Feeders
         {
@@ -58,6 +59,7 @@ namespace Paka
             set
             {
                 feeders = value;
+                cmbRodzajPodpisu.Enabled = true;
                 PrepareWizzard();
                 FillRodzajPodpisu();
             }
@@ -772,6 +774,7 @@ namespace Paka
                     {
                         MessageBox.Show("Nie można wykonać akcji, ponieważ wybrane rozliczenia mają różny stan");
                         PrepareWizzard();
+                        Cursor = Cursors.Default;
                         return;
                     }
                 }
@@ -779,11 +782,16 @@ namespace Paka
             else
             {
                 Action action = support.Ostatnia_akcja;
+                // As below, the Sent and UpoError steps of PobraneUPO fetch the UPO again.
+                if (action == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError)) action = Action.Wyslana;
                 AkcjaClickJPK(action);
                 Cursor = Cursors.Default;
                 return;
             }
             Action commonAction = feeders[0].Ostatnia_akcja;
+            // PobraneUPO without a stored UPO is shown as Sent or UpoError, whose "Pobierz UPO"
+            // fetches the UPO again.
+            if (commonAction == Action.PobraneUPO && (wizzard_step == Steps.Sent || wizzard_step == Steps.UpoError)) commonAction = Action.Wyslana;
             switch (commonAction)
             {
                 case Action.Nowa:
@@ -833,11 +841,10 @@ namespace Paka
                     Action action = Action.None;
                     foreach (JupiterFeeder feeder in feeders)
                     {
-                        // Feeders are switched to working mode while this loop runs. If a later
-                        // feeder breaks the loop, the earlier ones stay switched.
+                        // Feeders are switched to working mode only after this loop accepts all
+                        // of them, so a refused resend leaves every mode as it was.
                         if (feeder.Ostatnia_wysylka.Upo != null && !feeder.Tryb_roboczy)
                         {
-                            feeder.Tryb_roboczy = true;
                             if (feeder.podpis_cyfrowy)
                             {
                                 if (action == Action.None || action == Action.Podpisana)
@@ -865,6 +872,9 @@ namespace Paka
                             break;
                         }
                     }
+                    if (action != Action.None)
+                        foreach (JupiterFeeder feeder in feeders)
+                            feeder.Tryb_roboczy = true;
                     if (action == Action.Podpisana)
                     {
                         commonAction = Action.Podpisana;
@@ -1061,18 +1071,22 @@ namespace Paka
             {
                 XMLOutput xoutput = new XMLOutput(feeders[0]);
                 xoutput.ShowDialog();
+                xoutput.Dispose();
             }
             else
             {
                 XMLOutput xoutput = new XMLOutput(support);
                 xoutput.ShowDialog();
+                xoutput.Dispose();
             }
             Cursor = Cursors.Default;
         }
 
         private void chkTryb_CheckedChanged(object sender, EventArgs e)
         {
-            // Checked means test mode, which is the opposite of Tryb_roboczy.
+            // Checked means test mode, which is the opposite of Tryb_roboczy. Indeterminate only
+            // shows feeders in mixed modes, so it changes none of them.
+            if (chkTryb.CheckState == CheckState.Indeterminate) return;
             bool tryb = chkTryb.Checked;
             if (support != null)
             {

@@ -221,6 +221,19 @@ namespace Paka.Tests
         }
 
         [Fact]
+        public void Zlozona_bez_zapisanej_wysylki_Pobierz_UPO_siega_po_UPO()
+        {
+            string save = new EntryPoint().Create(Przyklad("rozliczenie.xml"), "rozliczenie.xml", "").Replace(">Utworzona<", ">Złożona<");
+            string info = null;
+            Okna okna = new Okna()
+                .Krok(Kliknij("Pobierz UPO"))
+                .Krok(Przy("Pobierz UPO", f => { info = Info(f); Klik(f, "btnAnuluj"); }));
+            DoModal(okna, "rozliczenie.xml", save);
+            Assert.Contains("Błąd pobierania numeru referencyjnego.", okna.Komunikaty.Single());
+            Assert.Contains("Błąd pobrania UPO", info);
+        }
+
+        [Fact]
         public void GetUpoVal_numer_referencyjny_i_data_wystawienia()
         {
             using (new Stub(18081, "bramka.py"))
@@ -292,6 +305,79 @@ namespace Paka.Tests
                 Assert.Equal(Paka.Action.Wyslana, a.feeders[0].Ostatnia_akcja);
                 Assert.Equal(Paka.Action.Podpisana, b.feeders[0].Ostatnia_akcja);
                 Assert.Contains("różny stan", ostrzezenie);
+            }
+        }
+
+        [Fact]
+        public void Zaznaczenie_obu_w_roznych_trybach_nie_zmienia_trybow()
+        {
+            Rozliczenie a = new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("korekta.xml"), "b.xml", "");
+            foreach (Rozliczenie r in new[] { a, b })
+                Assert.True(r.feeders[0].Processor.UtworzEdeklaracje() && r.feeders[0].Processor.Autoryzuj(Dobra));
+            a.feeders[0].Tryb_roboczy = false;
+            RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+            kolekcja.Add(a);
+            kolekcja.Add(b);
+            Okna okna = new Okna()
+                .Na("Wizzard", f => Okna.Znajdz<CheckBox>(f, "checkBoxAll").Checked = true)
+                .Krok(Przy("Wyślij autoryzowaną deklarację", f => Klik(f, "btnAnuluj")));
+            Prowadz(okna, kolekcja.ShowDialog);
+            new FormularzCtrl().Feeders = new[] { a.feeders[0], b.feeders[0] };
+            Assert.False(a.feeders[0].Tryb_roboczy);
+            Assert.True(b.feeders[0].Tryb_roboczy);
+        }
+
+        [Fact]
+        public void Odmowa_ponownej_wysylki_nie_przelacza_trybu()
+        {
+            Certyfikat.Przygotuj();
+            using (new Stub(18081, "bramka.py"))
+            {
+                Rozliczenie a = new Rozliczenie(Przyklad("korekta.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("rozliczenie.xml"), "b.xml", "");
+                EdProcessor pa = a.feeders[0].Processor, pb = b.feeders[0].Processor;
+                a.feeders[0].Tryb_roboczy = b.feeders[0].Tryb_roboczy = false;
+                bool gotowe = false;
+                new Okna().Krok(Certyfikat.Wybierz()).Prowadz(() => gotowe = pa.UtworzEdeklaracje() && pa.PodpiszEdeklaracje() && pa.SendSignedDoc() && pa.PobierzUPO()
+                    && pb.UtworzEdeklaracje() && pb.Autoryzuj(Dobra) && pb.SendUnsignedDoc() && pb.PobierzUPO());
+                Assert.True(gotowe);
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+                kolekcja.Add(a);
+                kolekcja.Add(b);
+                Okna okna = new Okna();
+                okna.Na("Wizzard", f => Okna.Znajdz<CheckBox>(f, "checkBoxAll").Checked = true)
+                    .Krok(Kliknij("Wyślij w trybie roboczym"))
+                    .Krok(formy => okna.Komunikaty.Count > 0 && Przy("Wyślij w trybie roboczym", f => Klik(f, "btnAnuluj"))(formy));
+                Prowadz(okna, kolekcja.ShowDialog);
+                Assert.Contains("różny stan", okna.Komunikaty[0]);
+                Assert.False(a.feeders[0].Tryb_roboczy);
+            }
+        }
+
+        [Fact]
+        public void Blokada_rodzaju_podpisu_po_414_nie_przechodzi_na_inny_wybor()
+        {
+            using (new Stub(18081, "bramka.py"))
+            {
+                Rozliczenie a = new Rozliczenie(Przyklad("rozliczenie.xml"), "a.xml", ""), b = new Rozliczenie(Przyklad("korekta.xml"), "b.xml", "");
+                EdProcessor pa = a.feeders[0].Processor;
+                Assert.True(pa.UtworzEdeklaracje() && pa.Autoryzuj("1000.00") && pa.SendUnsignedDoc() && !pa.PobierzUPO() && b.feeders[0].Processor.UtworzEdeklaracje());
+                RCollection kolekcja = new RCollection(RCollection.CollectionType.Serial);
+                kolekcja.Add(a);
+                kolekcja.Add(b);
+                bool wlaczony = false;
+                Okna okna = new Okna()
+                    .Na("Wizzard", f =>
+                    {
+                        ListView lista = Okna.Znajdz<ListView>(f, "listView1");
+                        lista.Items[0].Selected = true;
+                        lista.Items[0].Selected = false;
+                        lista.Items[1].Selected = true;
+                        ComboBox cmb = Okna.Znajdz<ComboBox>(f, "cmbRodzajPodpisu");
+                        wlaczony = cmb.Visible && cmb.Enabled;
+                        Klik(f, "btnAnuluj");
+                    });
+                Prowadz(okna, kolekcja.ShowDialog);
+                Assert.True(wlaczony);
             }
         }
 
