@@ -882,14 +882,14 @@ namespace Paka
         }
 
         /// <summary>
-        /// Uses the UI culture, not the formatting culture, and takes only the first character of
-        /// the separator.
+        /// Uses the formatting culture (the regional number format) and takes only the first
+        /// character of the separator.
         /// </summary>
         public static char DecimalSeparator()
         {
             char cResult = ' ';
 
-            CultureInfo ci = CultureInfo.CurrentUICulture;
+            CultureInfo ci = CultureInfo.CurrentCulture;
             NumberFormatInfo nfi = (NumberFormatInfo)ci.NumberFormat.Clone();
 
             cResult = nfi.NumberDecimalSeparator.ToCharArray()[0];

@@ -1119,7 +1119,7 @@ namespace Paka
         public static char DecimalSeparator()
         {
             char separator;
-            CultureInfo ci = CultureInfo.CurrentUICulture;
+            CultureInfo ci = CultureInfo.CurrentCulture;
             NumberFormatInfo nfi = (NumberFormatInfo)ci.NumberFormat.Clone();
             // Only the first character of the separator string is used, because the key filter
             // compares a single typed character against it.
