@@ -117,7 +117,7 @@ namespace Paka
 					return false;
 				}
 
-				if (feeder.nazwa.Equals("rozliczenie roczne"))  // na razie dla Rozliczenia rocznego
+				if ("rozliczenie roczne".Equals(feeder.nazwa))  // na razie dla Rozliczenia rocznego
 				{
 					XmlDocument xd1=new XmlDocument();  // drugi dokument
 					xd1.LoadXml(dane_in);

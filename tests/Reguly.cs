@@ -51,7 +51,12 @@ namespace Paka.Tests
 
             // A declaration with an empty form name and no taxpayer takes the payer's name.
             string bezNazw = Przyklad("rozliczenie.xml").Replace(">PIT-37<", "><").Replace(">OF<", "><").Replace("fPodatnik_Imie\" type=\"text\">JAN", "fPlatnik_Nazwa\">FIRMA");
-            Assert.Equal("FIRMA", new Rozliczenie(bezNazw, "a.xml", "").feeders[0].podatnik);
+            JupiterFeeder bez = new Rozliczenie(bezNazw, "a.xml", "").feeders[0];
+            Assert.Equal("FIRMA", bez.podatnik);
+            Dane.Przygotuj();
+            bool utworzona = false;
+            new Okna().Prowadz(() => utworzona = bez.Processor.UtworzEdeklaracje());
+            Assert.True(utworzona);
         }
 
         [Fact]
