@@ -78,7 +78,6 @@ namespace Paka
 			send_status_opis="";
 			
 			string edekl="";
-			string nazwa="";
 			string lista="";
 			const string komunikat_jeden="We wskazanym rozliczeniu rocznym została znaleziona następująca deklaracja:\n";
 			const string komunikat_wiele="We wskazanym rozliczeniu rocznym zostały znalezione następujące deklaracje:\n";
@@ -160,9 +159,9 @@ namespace Paka
 						return false;
 					}
 
-					foreach (DictionaryEntry deydek in ht)        // Pobiera wpis z ht
+					foreach (DictionaryEntry wpis in ht)        // Pobiera wpis z ht
 					{
-                        edekl = Transform(dane_in, deydek.Value.ToString());
+                        edekl = Transform(dane_in, wpis.Value.ToString());
                         if (edekl.Length==0)
                             return false;
 
@@ -310,11 +309,11 @@ namespace Paka
         {
             using (MemoryStream output = new MemoryStream())
             {
-                using (DeflateStream gzip =
+                using (DeflateStream deflate =
                   new DeflateStream(output, CompressionMode.Compress))
                 {
                     using (StreamWriter writer =
-                      new StreamWriter(gzip, System.Text.Encoding.UTF8))
+                      new StreamWriter(deflate, System.Text.Encoding.UTF8))
                     {
                         writer.Write(str);
                     }
@@ -548,11 +547,11 @@ namespace Paka
 			docFragment.InnerXml = wezel;
 			doc.DocumentElement.AppendChild(docFragment);
 		
-            string base64_w_wyslowo = stringToBase64(doc.InnerXml);
+            string base64 = stringToBase64(doc.InnerXml);
 
 
 			//dodajemy sekcje autoryzacji do deklaracji i zapisujemy je do XDP
-			if (!feeder.Autoryzuj(base64_w_wyslowo))
+			if (!feeder.Autoryzuj(base64))
 			{
 				MessageBox.Show("Błąd zapisu autoryzowanych danych.", "Zapis danych rozliczenia");
 				return false;
@@ -842,8 +841,7 @@ namespace Paka
 
 		/// <summary>
 		/// The stylesheet runs on a dummy document, with the reason as its only input. Returns the
-		/// resulting XML, "nic1" if the stylesheet cannot be loaded, and null if the transform
-		/// fails.
+		/// resulting XML, or "" if the stylesheet cannot be loaded or the transform fails.
 		/// </summary>
 		private string WezelKorekta(string przyczyna)
 		{
@@ -910,7 +908,6 @@ namespace Paka
 			
 			XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
 			string nsTns = doc.DocumentElement.GetNamespaceOfPrefix("");
-			string nsTns2 = doc.DocumentElement.NamespaceURI;
 			nsmgr.AddNamespace("x", nsTns);
 
 			string przyczyna_korekty=przyczyna;
@@ -1042,19 +1039,19 @@ namespace Paka
 		{
 			TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
 			double seconds = t.TotalSeconds;
-			string tekuntid = seconds.ToString();
+			string message_id = seconds.ToString();
 
-			string dzierszon="<?xml version=\"1.0\" encoding=\"UTF-8\"?>"+
+			string koperta="<?xml version=\"1.0\" encoding=\"UTF-8\"?>"+
 				"<soapenv:Envelope xmlns:soapenv=\"http://www.w3.org/2003/05/soap-envelope\" " +
 				"xmlns:wsa=\"http://www.w3.org/2005/08/addressing\">" +
 				"<soapenv:Header><wsa:To>"+Url+"</wsa:To>" +
-				"<wsa:MessageID>urn:uuid:" +tekuntid +"</wsa:MessageID>" +
+				"<wsa:MessageID>urn:uuid:" +message_id +"</wsa:MessageID>" +
 				"<wsa:Action>urn:"+request_method+"</wsa:Action></soapenv:Header>" +
 				"<soapenv:Body>" +
 				"<ns1:"+request_method+" xmlns:ns1=\""+Url+"//xsd\"><ns1:document></ns1:document></ns1:"+request_method+">" +
 				"</soapenv:Body></soapenv:Envelope>";
 
-            StringBuilder sb = new StringBuilder(dzierszon);
+            StringBuilder sb = new StringBuilder(koperta);
 			// content goes in as raw markup, so it must be well-formed XML content. Base64 text
 			// is.
 			sb.Insert(sb.ToString().IndexOf("</ns1:document>"), content);
@@ -1084,11 +1081,9 @@ namespace Paka
 		/// </summary>
 		public static char DecimalSeparator()
 		{
-			char ds;
 			CultureInfo ci = CultureInfo.CurrentCulture;
 			NumberFormatInfo ni = (NumberFormatInfo)ci.NumberFormat.Clone();
-			ds = ni.NumberDecimalSeparator.ToCharArray()[0];
-			return ds;
+			return ni.NumberDecimalSeparator.ToCharArray()[0];
 		}
         /// <summary>
 		/// Encode a string Using Base64
