@@ -44,7 +44,7 @@ namespace Paka
 			bool roboczy = false;
 			string upo = null;
 			string data_utworzenia_wysylki = null;
-			string status_elfina = null;
+			string status_upo_opis = null;
 			string status_upo = null;
 			string sqlview = "SELECT " +
 				"  ed.sNazwa, convert(varchar,ed.dtUtworzenia,120), convert(varchar,ed.dtModyfikacji,120), " +
@@ -75,7 +75,7 @@ namespace Paka
 					// sending status and the UPO status.
 					status_upo = statusnr;
 					statusopis = (reader.IsDBNull(6) ? null : reader.GetString(6));
-					status_elfina = statusopis;
+					status_upo_opis = statusopis;
 					numer_referencyjny = (reader.IsDBNull(7) ? null : reader.GetString(7));
 					upo = (reader.IsDBNull(8) ? "" : reader.GetString(8));
 					// The stored description is lowercase-first, for example "przetwarzana"
@@ -111,7 +111,7 @@ namespace Paka
 					reader.Close();
 				}
 			}
-			Wysylka wyl = new Wysylka(numer_referencyjny, statusopis, statusnr, roboczy, upo, data_utworzenia_wysylki, status_elfina, status_upo);
+			Wysylka wyl = new Wysylka(numer_referencyjny, statusopis, statusnr, roboczy, upo, data_utworzenia_wysylki, status_upo_opis, status_upo);
 			wysylki.Add(wyl);
 			if (ostatnia_wysylka == null)
 				ostatnia_wysylka = wyl;
@@ -315,8 +315,8 @@ namespace Paka
 			}
 			catch (SqlException se)
 			{
-				string part2 = "Przechwycono wyjątek " + se.GetType().ToString() + " o treści:\n" + se.Message;
-				MessageBox.Show(part2, "Uwaga", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				string msg = "Przechwycono wyjątek " + se.GetType().ToString() + " o treści:\n" + se.Message;
+				MessageBox.Show(msg, "Uwaga", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return false;
 			}
 		}

@@ -179,34 +179,34 @@ namespace Paka
         /// </summary>
         protected Action AkcjaZOpisu(string str)
         {
-            Action a = Action.Nowa;
+            Action akcja = Action.Nowa;
 
             switch (str)
             {
                 case "Utworzona":
-                    a = Action.Utworzona;
+                    akcja = Action.Utworzona;
                     break;
                 case "Podpisana":
-                    a = Action.Podpisana;
+                    akcja = Action.Podpisana;
                     break;
                 case "Autoryzowana":
-                    a = Action.Autoryzowana;
+                    akcja = Action.Autoryzowana;
                     break;
                 case "Wyslana":
-                    a = Action.Wyslana;
+                    akcja = Action.Wyslana;
                     break;
                 case "Przetwarzana":
-                    a = Action.Wyslana;
+                    akcja = Action.Wyslana;
                     break;
                 case "PobraneUPO":
-                    a = Action.PobraneUPO;
+                    akcja = Action.PobraneUPO;
                     break;
                 case "Złożona":
-                    a = Action.PobraneUPO;
+                    akcja = Action.PobraneUPO;
                     break;
             }
 
-            return a;
+            return akcja;
         }
 
 
@@ -439,13 +439,13 @@ namespace Paka
                 if (node.Name == "Robocza")
                     roboczy = true;
 
-                string upo2 = GetNodeValue(node, "UPO");
+                string upo = GetNodeValue(node, "UPO");
                 string data = GetNodeValue(node, "DataWysyłki");
                 string upoopis = GetNodeValue(node, "StatusUpoOpis");
                 string upostatus = GetNodeValue(node, "StatusUpoNumer");
 
 
-                Wysylka w = new Wysylka(snr, opis, numer, roboczy, upo2, data, upoopis, upostatus);
+                Wysylka w = new Wysylka(snr, opis, numer, roboczy, upo, data, upoopis, upostatus);
                 wysylki.Add(w);
                 // The latest submission is picked by comparing DateFromUpo as strings, so this is
                 // ordinal text order. With equal values the earlier entry in the file stays the
