@@ -35,7 +35,7 @@ namespace Paka
             CreatedAuth = 3,
             CreatedSignOnly = 4,
             SignError = 5,
-            S4 = 6,
+            ReadyToAuth = 6,
             AuthError = 7,
 
             Signed = 8,
@@ -89,7 +89,7 @@ namespace Paka
                 new StepDef("Błąd podpisu. ", "Aby zobaczyć plik e-deklaracji kliknij przycisk poniżej: ",
                 new string[] { "Podpisz cyfrowo", "", "Pokaż XML" }));
 
-            h_step.Add(Steps.S4,
+            h_step.Add(Steps.ReadyToAuth,
                 new StepDef("Utworzono plik e-deklaracji. ", "Aby zobaczyć plik e-deklaracji kliknij przycisk poniżej: ",
                 new string[] { "Autoryzuj", "Sprawdź jaką wartość należy wpisać", "Pokaż XML" }));
 
@@ -247,7 +247,7 @@ namespace Paka
             this.btnAutoryzuj.Size = new System.Drawing.Size(164, 24);
             this.btnAutoryzuj.TabIndex = 11;
             this.btnAutoryzuj.Text = "Autoryzuj";
-            this.btnAutoryzuj.Click += new System.EventHandler(this.button1_Click);
+            this.btnAutoryzuj.Click += new System.EventHandler(this.btnAutoryzuj_Click);
             // 
             // btnAnuluj
             // 
@@ -355,9 +355,9 @@ namespace Paka
         /// states, the method shows only a message and returns before the h_step lookup. Steps.None
         /// and Steps.Different have no entry in h_step.
         /// </summary>
-        public void SetStep(Steps str_step)
+        public void SetStep(Steps step)
         {
-            wizzard_step = str_step;
+            wizzard_step = step;
             // Hidden by default and shown again further down only for a single feeder whose UPO
             // status is "414" and which was authorized rather than signed.
             buttonAuth2.Visible = false;
@@ -370,7 +370,7 @@ namespace Paka
 
                 lblInfo.Text = "Proszę wybrać formularz z listy. ";
 
-                chkTryb.Visible = false; ;
+                chkTryb.Visible = false;
                 btnAkcja.Visible = false;
                 btnAutoryzuj.Visible = false;
                 btnPokazXML.Visible = false;
@@ -379,7 +379,7 @@ namespace Paka
 
             // The state is checked again even when the caller passed a concrete step. That way a
             // selection whose Ostatnia_akcja values differ never gets an action button.
-            if (str_step == Steps.Different || !AreSelectedSame())
+            if (step == Steps.Different || !AreSelectedSame())
             {
                 panelAutoryzuj.Visible = false;
                 lblPezPodpisu1.Visible = false;
@@ -387,7 +387,7 @@ namespace Paka
 
                 lblInfo.Text = "Uwaga! \nWybrane formularze mają różny stan. Proszę zawęzić wybór do rozliczeń w jednakowym stanie.";
 
-                chkTryb.Visible = false; ;
+                chkTryb.Visible = false;
                 btnAkcja.Visible = false;
                 btnAutoryzuj.Visible = false;
                 btnPokazXML.Visible = false;
@@ -395,24 +395,24 @@ namespace Paka
             }
             // The document preview works on feeders[0] only, so it is offered for a single
             // selection and only after the file exists.
-            btnPokazXML.Visible = str_step != Steps.New && str_step != Steps.CreateError && feeders.Length == 1;
+            btnPokazXML.Visible = step != Steps.New && step != Steps.CreateError && feeders.Length == 1;
             // In AllDone the action becomes "Wyślij w trybie roboczym". It is shown only when
             // every selected feeder reports Tryb_roboczy false, which makes GetCheckState return
             // Checked.
-            btnAkcja.Visible = str_step != Steps.AllDone || GetCheckState() == CheckState.Checked;
+            btnAkcja.Visible = step != Steps.AllDone || GetCheckState() == CheckState.Checked;
             if (feeders.Length == 1)
             {
                 // The amount panel belongs to the authorization steps. For one feeder its caption
                 // is the form name plus the help title.
-                panelAutoryzuj.Visible = str_step == Steps.S4 || str_step == Steps.AuthError;
+                panelAutoryzuj.Visible = step == Steps.ReadyToAuth || step == Steps.AuthError;
 
                 if (panelAutoryzuj.Visible)
                     lblPezPodpisu2.Text = feeders[0].nazwa + "\n" + GetCaptionFromHelp(feeders[0]) + ":";
 
                 // Authorization without a signature is offered only when the feeder allows it
                 // (autoryzacja) and signing has not yet succeeded.
-                lblPezPodpisu1.Visible = feeders[0].autoryzacja && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
-                btnAutoryzuj.Visible = feeders[0].autoryzacja && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                lblPezPodpisu1.Visible = feeders[0].autoryzacja && (step == Steps.CreatedAuth || step == Steps.SignError);
+                btnAutoryzuj.Visible = feeders[0].autoryzacja && (step == Steps.CreatedAuth || step == Steps.SignError);
             }
             else
             {
@@ -423,7 +423,7 @@ namespace Paka
                 {
                     // For several feeders the caption lists all names separated by commas. The
                     // help title still comes from the first feeder only.
-                    panelAutoryzuj.Visible = str_step == Steps.S4 || str_step == Steps.AuthError;
+                    panelAutoryzuj.Visible = step == Steps.ReadyToAuth || step == Steps.AuthError;
                     String s = "";
                     Boolean allauth = true;
                     foreach (JupiterFeeder jupiterFeeder in feeders)
@@ -441,15 +441,15 @@ namespace Paka
 
                     // Authorization is offered only if every selected feeder allows it. One feeder
                     // without autoryzacja hides the option for the whole selection.
-                    lblPezPodpisu1.Visible = allauth && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
-                    btnAutoryzuj.Visible = allauth && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                    lblPezPodpisu1.Visible = allauth && (step == Steps.CreatedAuth || step == Steps.SignError);
+                    btnAutoryzuj.Visible = allauth && (step == Steps.CreatedAuth || step == Steps.SignError);
                 }
             }
             // The mode can be changed only right before sending. In the send-error steps the box
             // stays visible but locked, so a retry uses the same mode.
-            chkTryb.Enabled = str_step == Steps.Signed || str_step == Steps.Authorized;
-            chkTryb.Visible =   str_step == Steps.Signed || str_step == Steps.SendSignedError
-                             || str_step == Steps.Authorized || str_step == Steps.SendAuthError;
+            chkTryb.Enabled = step == Steps.Signed || step == Steps.Authorized;
+            chkTryb.Visible =   step == Steps.Signed || step == Steps.SendSignedError
+                             || step == Steps.Authorized || step == Steps.SendAuthError;
             // Assigning CheckState can raise CheckedChanged, which writes Tryb_roboczy back to
             // every feeder. The value written equals the current one, and Indeterminate writes
             // nothing.
@@ -457,7 +457,7 @@ namespace Paka
 
             // Labels[0] goes to the main action, Labels[1] to the panel button, and Labels[2] to
             // the preview button. An empty label leaves the button blank rather than hidden.
-            StepDef curr_step_def = h_step[str_step];
+            StepDef curr_step_def = h_step[step];
 
             btnAkcja.Text = curr_step_def.Labels[0];
             btnBezPodpisu.Text = curr_step_def.Labels[1];
@@ -485,7 +485,7 @@ namespace Paka
                     }
                 }
 
-                if (str_step == Steps.UpoError || str_step == Steps.Sent)
+                if (step == Steps.UpoError || step == Steps.Sent)
                 {
                     // This reads Ostatnia_wysylka without a null check. In Sent and UpoError a
                     // send record is expected to exist.
@@ -554,7 +554,7 @@ namespace Paka
                                 error = true;
 
                         }
-                        else if (wizzard_step == Steps.S4 || wizzard_step == Steps.AuthError)
+                        else if (wizzard_step == Steps.ReadyToAuth || wizzard_step == Steps.AuthError)
                         {
                             // The typed amount is passed as text. The key filter on txtKwota
                             // limits it to digits, backspace and the decimal separator. Success
@@ -576,10 +576,10 @@ namespace Paka
 
                         break;
                     case Action.Wyslana:
-                        // S4 together with Action.Wyslana is the re-authorization path opened by
+                        // ReadyToAuth together with Action.Wyslana is the re-authorization path opened by
                         // buttonAuth2. The feeder is reset first and then authorized again with
                         // the new amount.
-                        if (wizzard_step == Steps.S4)
+                        if (wizzard_step == Steps.ReadyToAuth)
                         {
                             feeder.Reset();
                             if (feeder.Processor.Autoryzuj(txtKwota.Text))
@@ -656,7 +656,7 @@ namespace Paka
                     {
                         RunActionOnAll(action, true, Steps.SignError, Steps.Signed);
                     }
-                    else if (wizzard_step == Steps.S4 || wizzard_step == Steps.AuthError)
+                    else if (wizzard_step == Steps.ReadyToAuth || wizzard_step == Steps.AuthError)
                     {
                         RunActionOnAll(action, true, Steps.AuthError, Steps.Authorized);
                     }
@@ -668,7 +668,7 @@ namespace Paka
                     RunActionOnAll(action, true, Steps.SendAuthError, Steps.Sent);
                     break;
                 case Action.Wyslana:
-                    if (wizzard_step == Steps.S4)
+                    if (wizzard_step == Steps.ReadyToAuth)
                     {
                         RunActionOnAll(action, true, Steps.AuthError, Steps.Authorized);
                     }
@@ -736,14 +736,14 @@ namespace Paka
         }
 
         /// <summary>
-        /// The panel button has two roles. In CreatedAuth it moves to amount entry. In S4 and
+        /// The panel button has two roles. In CreatedAuth it moves to amount entry. In ReadyToAuth and
         /// AuthError its label is "Sprawdź jaką wartość należy wpisać" and it opens the help text
         /// for the first feeder.
         /// </summary>
         private void btnBezPodpisu_Click(object sender, System.EventArgs e)
         {
             if (wizzard_step == Steps.CreatedAuth)
-                SetStep(Steps.S4);
+                SetStep(Steps.ReadyToAuth);
             else if (feeders != null && feeders.Length > 0)
                 ShowHelp(feeders[0]);
         }
@@ -887,14 +887,10 @@ namespace Paka
         /// </summary>
         public static char DecimalSeparator()
         {
-            char cResult = ' ';
-
             CultureInfo ci = CultureInfo.CurrentCulture;
             NumberFormatInfo nfi = (NumberFormatInfo)ci.NumberFormat.Clone();
 
-            cResult = nfi.NumberDecimalSeparator.ToCharArray()[0];
-
-            return cResult;
+            return nfi.NumberDecimalSeparator.ToCharArray()[0];
         }
 
         /// <summary>
@@ -904,7 +900,7 @@ namespace Paka
         /// </summary>
         private static bool CheckForNumeric(char ch)
         {
-            Int32 inputCharAsInt = (Int32)ch;
+            Int32 inputCharAsInt = ch;
 
             if (((inputCharAsInt >= 48) && (inputCharAsInt <= 57))
                              || (ch == '\b'))
@@ -1030,9 +1026,9 @@ namespace Paka
             SetStep(podpis_resp);
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnAutoryzuj_Click(object sender, EventArgs e)
         {
-            SetStep(Steps.S4);
+            SetStep(Steps.ReadyToAuth);
         }
 
         /// <summary>
@@ -1051,7 +1047,7 @@ namespace Paka
         /// </summary>
         private void buttonAuth2_Click(object sender, EventArgs e)
         {
-            SetStep(Steps.S4);
+            SetStep(Steps.ReadyToAuth);
         }
     }
 }

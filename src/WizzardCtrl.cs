@@ -357,10 +357,10 @@ namespace Paka
         {
             // Uses the first feeder's last action as the reference value, so this needs at least
             // one feeder. It returns true only when every feeder shares that action.
-            Action zeroedStatus = feeders[0].Ostatnia_akcja;
+            Action firstAction = feeders[0].Ostatnia_akcja;
             foreach (JupiterFeeder feeder in feeders)
             {
-                if (feeder.Ostatnia_akcja != zeroedStatus)
+                if (feeder.Ostatnia_akcja != firstAction)
                 {
                     return false;
                 }
@@ -398,9 +398,9 @@ namespace Paka
             h_step.Add(Steps.UpoError, new StepDef("Błąd pobrania UPO wysłanego pliku JPK. ", "Aby zobaczyć plik JPK kliknij przycisk poniżej: ", new string[] { "Pobierz UPO", "", "Pokaż dokument" }));
             h_step.Add(Steps.AllDone, new StepDef("Dokument złożony. ", "", new string[] { "Wyślij w trybie roboczym", "", "Pokaż UPO" }));
         }
-        public void SetStep(Steps str_step)
+        public void SetStep(Steps step)
         {
-            wizzard_step = str_step;
+            wizzard_step = step;
             btnZapisz.Visible = false;
             btnWeryfikuj.Visible = false;
             if (feeders == null)
@@ -419,7 +419,7 @@ namespace Paka
             }
             // Any mix of states blocks every action button. The wizard can drive several returns
             // together only when they all sit at the same step.
-            if (str_step == Steps.Different || !AreSelectedSame())
+            if (step == Steps.Different || !AreSelectedSame())
             {
                 panelAutoryzuj.Visible = false;
                 lblPezPodpisu1.Visible = false;
@@ -434,28 +434,28 @@ namespace Paka
             }
             // The XML preview opens a single document only (feeders[0]), so it is hidden whenever
             // more than one return is selected.
-            btnPokazXML.Visible = IsPokazXMLButtonVisible(str_step, feeders[0].Tryb_roboczy) && (feeders.Length == 1);
+            btnPokazXML.Visible = IsPokazXMLButtonVisible(step, feeders[0].Tryb_roboczy) && (feeders.Length == 1);
             // At AllDone the action button resends in working mode. It stays visible only when
             // test mode is checked for all feeders, so a return already filed for real is not sent
             // twice from here.
-            btnAkcja.Visible =  (str_step != Steps.AllDone || GetCheckState() ==  CheckState.Checked);
+            btnAkcja.Visible =  (step != Steps.AllDone || GetCheckState() ==  CheckState.Checked);
 
             // The signature-type choice is offered only before signing or authorising. After that,
             // the signature type is fixed by what was already done.
-            cmbRodzajPodpisu.Visible = (str_step == Steps.CreatedAuth || str_step == Steps.ReadyToAuth || str_step == Steps.AuthError || str_step == Steps.CreatedSignOnly || str_step == Steps.ReadyToSign || str_step == Steps.SignError);
+            cmbRodzajPodpisu.Visible = (step == Steps.CreatedAuth || step == Steps.ReadyToAuth || step == Steps.AuthError || step == Steps.CreatedSignOnly || step == Steps.ReadyToSign || step == Steps.SignError);
             lblRodzajpodpisu.Visible = cmbRodzajPodpisu.Visible;
             if (feeders.Length == 1)
             {
-                panelAutoryzuj.Visible = (str_step == Steps.ReadyToAuth || str_step == Steps.AuthError);
+                panelAutoryzuj.Visible = (step == Steps.ReadyToAuth || step == Steps.AuthError);
                 if (panelAutoryzuj.Visible)
                 {                                        
                     lblPezPodpisu2.Text = feeders[0].nazwa +"\n" + GetCaptionFromHelp(feeders[0])+":";
                 }
-                lblPezPodpisu1.Visible = feeders[0].autoryzacja && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                lblPezPodpisu1.Visible = feeders[0].autoryzacja && (step == Steps.CreatedAuth || step == Steps.SignError);
                 // This flag decides whether FillRodzajPodpisu offers income-amount authorisation
                 // as well as a qualified signature. It is recomputed on every step change, but the
                 // combo list is rebuilt only when Feeders or Support is assigned.
-                czy_autoryzacja = feeders[0].autoryzacja && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                czy_autoryzacja = feeders[0].autoryzacja && (step == Steps.CreatedAuth || step == Steps.SignError);
             }
             else
             {
@@ -464,7 +464,7 @@ namespace Paka
 
                 if (feeders.Length > 1)
                 {
-                    panelAutoryzuj.Visible = (str_step == Steps.ReadyToAuth || str_step == Steps.AuthError);
+                    panelAutoryzuj.Visible = (step == Steps.ReadyToAuth || step == Steps.AuthError);
                     string names = "";
                     bool checkautfunctions = true;
                     foreach (JupiterFeeder f in feeders)
@@ -477,19 +477,19 @@ namespace Paka
                     {
                         lblPezPodpisu2.Text = names + "\n" + GetCaptionFromHelp(feeders[0]) + ":";
                     }
-                    lblPezPodpisu1.Visible = checkautfunctions && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                    lblPezPodpisu1.Visible = checkautfunctions && (step == Steps.CreatedAuth || step == Steps.SignError);
                     // With several returns, authorisation is offered only if every selected return
                     // allows it.
-                    czy_autoryzacja = checkautfunctions && (str_step == Steps.CreatedAuth || str_step == Steps.SignError);
+                    czy_autoryzacja = checkautfunctions && (step == Steps.CreatedAuth || step == Steps.SignError);
                 }
                 
             }
-            chkTryb.Enabled = (str_step == Steps.Signed || str_step == Steps.Authorized);
-            chkTryb.Visible = (str_step == Steps.Signed || str_step == Steps.SendSignedError || str_step == Steps.Authorized || str_step == Steps.SendAuthError);
+            chkTryb.Enabled = (step == Steps.Signed || step == Steps.Authorized);
+            chkTryb.Visible = (step == Steps.Signed || step == Steps.SendSignedError || step == Steps.Authorized || step == Steps.SendAuthError);
             chkTryb.CheckState = GetCheckState();
             // The step must have an entry in h_step, or the indexer throws KeyNotFoundException.
             // The e-declaration and JPK tables define different sets of steps.
-            StepDef currentStep = h_step[str_step];
+            StepDef currentStep = h_step[step];
             btnAkcja.Text = currentStep.Labels[0];
             btnBezPodpisu.Text = currentStep.Labels[1];
             btnPokazXML.Text = currentStep.Labels[2];
@@ -515,7 +515,7 @@ namespace Paka
                         newtext += "\r\nStatus dokumentu: " + feeders[0].Ostatnia_wysylka.status_nr + "\r\n" + feeders[0].Ostatnia_wysylka.status_opis + "\r\n";
                     }
                 }
-                if (str_step == Steps.UpoError || str_step == Steps.Sent)
+                if (step == Steps.UpoError || step == Steps.Sent)
                 {
                     // Receipt status "414" on an unsigned return sends the wizard back to the
                     // authorisation step so the amount can be entered again. The signature-type
@@ -553,9 +553,9 @@ namespace Paka
             }
         }
 
-        public void SetStepJPK(Steps str_step)
+        public void SetStepJPK(Steps step)
         {
-            wizzard_step = str_step;
+            wizzard_step = step;
             if (support == null)
             {
                 panelAutoryzuj.Visible = false;
@@ -573,14 +573,14 @@ namespace Paka
             }
             lblPezPodpisu1.Visible = false;
             panelAutoryzuj.Visible = false;
-            btnPokazXML.Visible = IsPokazXMLButtonVisibleJPK(str_step, support.Tryb_roboczy);
-            btnZapisz.Visible = (str_step == Steps.CreatedSignOnly || str_step == Steps.VerifError);
-            btnWeryfikuj.Visible = (str_step == Steps.CreatedSignOnly || str_step == Steps.VerifError);
+            btnPokazXML.Visible = IsPokazXMLButtonVisibleJPK(step, support.Tryb_roboczy);
+            btnZapisz.Visible = (step == Steps.CreatedSignOnly || step == Steps.VerifError);
+            btnWeryfikuj.Visible = (step == Steps.CreatedSignOnly || step == Steps.VerifError);
             // For JPK at AllDone, the resend button appears only when the last sending was not in
             // working mode, which mirrors the check in SetStep.
-            btnAkcja.Visible = (str_step != Steps.AllDone || !support.Tryb_roboczy);
-            cmbRodzajPodpisu.Visible = (str_step == Steps.Verified || str_step == Steps.ReadyToSign || str_step == Steps.SignError);
-            lblRodzajpodpisu.Visible = (str_step == Steps.Verified || str_step == Steps.ReadyToSign || str_step == Steps.SignError);
+            btnAkcja.Visible = (step != Steps.AllDone || !support.Tryb_roboczy);
+            cmbRodzajPodpisu.Visible = (step == Steps.Verified || step == Steps.ReadyToSign || step == Steps.SignError);
+            lblRodzajpodpisu.Visible = (step == Steps.Verified || step == Steps.ReadyToSign || step == Steps.SignError);
             // When the test option is hidden, the checkbox is forced to Unchecked. This means
             // working mode as far as the display goes, but Tryb_roboczy itself is not changed
             // here.
@@ -592,14 +592,14 @@ namespace Paka
             }
             else
             {
-                chkTryb.Enabled = (str_step == Steps.ReadyToSign);
-                chkTryb.Visible = (str_step == Steps.ReadyToSign || str_step == Steps.SignError);
+                chkTryb.Enabled = (step == Steps.ReadyToSign);
+                chkTryb.Visible = (step == Steps.ReadyToSign || step == Steps.SignError);
                 chkTryb.CheckState = support.Tryb_roboczy ? CheckState.Unchecked : CheckState.Checked;
             }
             // JPK files are never authorised with an amount, so the combo must not offer that
             // option.
             czy_autoryzacja = false;
-            StepDef currentStep = h_step[str_step];
+            StepDef currentStep = h_step[step];
             btnAkcja.Text = currentStep.Labels[0];
             btnBezPodpisu.Text = currentStep.Labels[1];
             btnPokazXML.Text = currentStep.Labels[2];
@@ -625,7 +625,7 @@ namespace Paka
             }
             // After a failed verification, txtInfo already holds the validator's messages, written
             // by Weryfikacja, and they must not be overwritten.
-            if (str_step != Steps.VerifError)
+            if (step != Steps.VerifError)
             {
                 txtInfo.Text = newtext;
             }
@@ -767,10 +767,10 @@ namespace Paka
             {
                 // Re-checks that all feeders share one state at click time, since the selection
                 // may have changed since the wizard was last drawn.
-                Action zeroeAction = feeders[0].Ostatnia_akcja;
+                Action firstAction = feeders[0].Ostatnia_akcja;
                 foreach (JupiterFeeder feeder in feeders)
                 {
-                    if (feeder.Ostatnia_akcja != zeroeAction)
+                    if (feeder.Ostatnia_akcja != firstAction)
                     {
                         MessageBox.Show("Nie można wykonać akcji, ponieważ wybrane rozliczenia mają różny stan");
                         PrepareWizzard();
@@ -1043,18 +1043,18 @@ namespace Paka
             }
         }
         
-        private bool IsPokazXMLButtonVisible(Steps str_step, bool tryb_roboczy)
+        private bool IsPokazXMLButtonVisible(Steps step, bool tryb_roboczy)
         {
-            if (str_step == Steps.AllDone)
+            if (step == Steps.AllDone)
             {
                 return tryb_roboczy;
             }
             return true;
         }
 
-        private bool IsPokazXMLButtonVisibleJPK(Steps str_step, bool tryb_roboczy)
+        private bool IsPokazXMLButtonVisibleJPK(Steps step, bool tryb_roboczy)
         {
-            if (str_step == Steps.AllDone)
+            if (step == Steps.AllDone)
             {
                 // For JPK, the receipt preview is hidden after a real sending only when test mode
                 // is hidden as well.
@@ -1118,18 +1118,16 @@ namespace Paka
         
         public static char DecimalSeparator()
         {
-            char separator;
             CultureInfo ci = CultureInfo.CurrentCulture;
             NumberFormatInfo nfi = (NumberFormatInfo)ci.NumberFormat.Clone();
             // Only the first character of the separator string is used, because the key filter
             // compares a single typed character against it.
-            separator = nfi.NumberDecimalSeparator.ToCharArray()[0];
-            return separator;
+            return nfi.NumberDecimalSeparator.ToCharArray()[0];
         }
 
         private static bool CheckForNumeric(char ch)
         {
-            int number = (int)ch;
+            int number = ch;
             // Character codes 48 to 57 are the digits '0' to '9'; anything outside that range
             // falls through to the backspace and decimal-separator check below.
             if (number < 48 || number > 57) //sprawdza czy wprowadzony charakter nie jest cyfrą od 0 do 9
@@ -1336,8 +1334,7 @@ namespace Paka
             // preselects an item, must not change the wizard step.
             if (!cmbRodzajPodpisu.Visible) return;
             Item selectedItem = (Item)cmbRodzajPodpisu.SelectedItem;
-            int cmbValue = selectedItem.Value;
-            switch (cmbValue) {
+            switch (selectedItem.Value) {
                  case 1:
                     SetStep(Steps.CreatedAuth);
                     txtKwota.Select();
