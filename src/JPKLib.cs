@@ -395,7 +395,7 @@ namespace Paka
                             XmlNode nDIU_hash_value = xmlinitupload.CreateElement("HashValue");
                             // Hash of the same Save output that gets zipped, so length and hash
                             // describe identical bytes.
-                            nDIU_hash_value.AppendChild(xmlinitupload.CreateTextNode(GetSH256())); //wartość 
+                            nDIU_hash_value.AppendChild(xmlinitupload.CreateTextNode(GetSHA256())); //wartość 
 
                             XmlAttribute xarIUHV1 = xmlinitupload.CreateAttribute("algorithm");
                             xarIUHV1.Value = "SHA-256";
@@ -600,17 +600,15 @@ namespace Paka
                     if (xlib == null)
                         xlib = new XAdesLibrary();
 
-                    XmlDocument xanies = new XmlDocument();
-
                     // podpis za pomocą lib do C#
-                    xanies = support.InitUploadXML;
+                    XmlDocument initUpload = support.InitUploadXML;
 
                     // The declaration is stripped so only the InitUpload element is signed, then
                     // put back as text after signing.
-                    if (xanies.FirstChild.NodeType == XmlNodeType.XmlDeclaration)
-                        xanies.RemoveChild(xanies.FirstChild);
+                    if (initUpload.FirstChild.NodeType == XmlNodeType.XmlDeclaration)
+                        initUpload.RemoveChild(initUpload.FirstChild);
 
-                    InitUploadTxtSigned = xlib.Sign(xanies.OuterXml);
+                    InitUploadTxtSigned = xlib.Sign(initUpload.OuterXml);
 
                     if (InitUploadTxtSigned == null)
                         return false;
@@ -641,7 +639,7 @@ namespace Paka
 
         /// <summary>
         /// Wysłanie do Ministerstwa Finansów txt'a (w kodowaniu binarnym UTF8) zawierającego między innymi:
-        /// - informacje dotyczące zaszyfrowanego klucza jednorazowego (oprócz parametrów odnośnie stosowanego AES przekazywane jest także A2834
+        /// - informacje dotyczące zaszyfrowanego klucza jednorazowego (oprócz parametrów odnośnie stosowanego AES przekazywane jest także IV)
         /// - informacje o zaszyfrowanym dokumencie JPK - parametry md5 itp, 
         /// - podpis cyfrowy (kwalifikowany certyfiakt używający algorytmu sha256 z kluczem prywatnym 2048 bitów) dokumentu go zawierającego, 
         /// - także certyfikat którym został podpisany
@@ -665,10 +663,9 @@ namespace Paka
             //API zwraca 2 dokumenty: xml odpowiedź o parametrach serwera i txt (UCD)– odpowiedzi serwera w postaci wskazującej na otwarcie nowej „sesji” transakcji obiegu dokumentów 
             //(handle do upload ReferenceNumber już otwartej transakcji połączenia)
 
-            XmlDocument xmlInitUploadSignedResponse = new XmlDocument();
             // The reply is turned into XML under a Response root. After an error without a body
             // the document is empty, and support decides what that means.
-            xmlInitUploadSignedResponse = PerformRequest(Url + "/InitUploadSigned", "POST",
+            XmlDocument xmlInitUploadSignedResponse = PerformRequest(Url + "/InitUploadSigned", "POST",
                 "application/soap+xml", IUS_request, null);
 
             if (!support.InitUploadSigned(xmlInitUploadSignedResponse))
@@ -700,10 +697,9 @@ namespace Paka
             string url = GetElementText(support.InitUploadXMLResponse, "Url");
             string metoda = GetElementText(support.InitUploadXMLResponse, "Method");
 
-            XmlDocument xmlPutBlobResponse = new XmlDocument();
             // The body is the encrypted bytes whose length and MD5 were declared in the init file,
             // so they must be the same array.
-            xmlPutBlobResponse = PerformRequest(url, metoda, "application/zip", support.EncryptedJPKContentBytes, nagłówki);
+            XmlDocument xmlPutBlobResponse = PerformRequest(url, metoda, "application/zip", support.EncryptedJPKContentBytes, nagłówki);
 
             if (!support.PutBlob(xmlPutBlobResponse))
             {
@@ -734,9 +730,8 @@ namespace Paka
                                                 + "\", \"AzureBlobNameList\": [ \""
                                                 + azureBlobName
                                                 + "\" ]}");
-            XmlDocument xmlFinishUploadResponse = new XmlDocument();
             // JSON body; the reply is parsed by PerformRequest like any other.
-            xmlFinishUploadResponse = PerformRequest(Url + "/FinishUpload", "POST", "application/json; encoding='utf-8'", request, null);
+            XmlDocument xmlFinishUploadResponse = PerformRequest(Url + "/FinishUpload", "POST", "application/json; encoding='utf-8'", request, null);
 
             if (!support.FinishUpload(xmlFinishUploadResponse))
             {
@@ -757,9 +752,8 @@ namespace Paka
         {
             string referenceNumber = GetElementText(support.InitUploadXMLResponse, "ReferenceNumber");
 
-            XmlDocument xmlStatusResponse = new XmlDocument();
             // GET with no body, so no ContentLength or request stream is set.
-            xmlStatusResponse = PerformRequest(Url + "/Status/" + referenceNumber, "GET", "application/soap+xml; encoding='utf-8'", null, null);
+            XmlDocument xmlStatusResponse = PerformRequest(Url + "/Status/" + referenceNumber, "GET", "application/soap+xml; encoding='utf-8'", null, null);
 
             if (!support.Status(xmlStatusResponse))
             {
@@ -816,8 +810,8 @@ namespace Paka
                 // empty body or non-JSON text throws and reaches the caller, since only
                 // WebException is caught here.
                 using (var response = (HttpWebResponse)request.GetResponse())
-                using (var stream2 = response.GetResponseStream())
-                using (var reader = new StreamReader(stream2))
+                using (var responseStream = response.GetResponseStream())
+                using (var reader = new StreamReader(responseStream))
                     doc = JsonConvert.DeserializeXmlNode(reader.ReadToEnd(), "Response");
             }
             catch (WebException e)
@@ -829,8 +823,8 @@ namespace Paka
                     {
                         //powstały błąd podczas którego wysypał się serwer robiąc XMLa z błędem internal error w Body, próbujemy go odczytać:
                         {
-                            using (var response = e.Response.GetResponseStream())
-                            using (StreamReader sr = new StreamReader(response))
+                            using (var errorStream = e.Response.GetResponseStream())
+                            using (StreamReader sr = new StreamReader(errorStream))
                             {
                                 string rs = sr.ReadToEnd();
 
@@ -962,12 +956,11 @@ namespace Paka
         /// <returns></returns>
         private string GetMD5()
         {
-            using (MD5 md5Test = MD5.Create())
+            using (MD5 md5 = MD5.Create())
             {
                 // Throws if the encrypted bytes have not been stored yet.
-                byte[] hash = md5Test.ComputeHash(support.EncryptedJPKContentBytes);
-                string toret = Convert.ToBase64String(hash);
-                return toret;
+                byte[] hash = md5.ComputeHash(support.EncryptedJPKContentBytes);
+                return Convert.ToBase64String(hash);
             }
         }
 
@@ -976,7 +969,7 @@ namespace Paka
         /// Metoda oblicza hash JPK używając wybranego w JPK algorytmu SHA256
         /// </summary>
         /// <returns></returns>
-        private string GetSH256()
+        private string GetSHA256()
         {
             // Saves the XML again instead of reusing the ZIP input. This gives the same bytes only
             // while Save output does not change between calls.
@@ -986,8 +979,8 @@ namespace Paka
                 support.JPK_content_xml.Save(inStream);
                 inStream.Seek(0, SeekOrigin.Begin);
 
-                SHA256 testSHA = SHA256.Create();
-                hash = testSHA.ComputeHash(inStream);
+                SHA256 sha256 = SHA256.Create();
+                hash = sha256.ComputeHash(inStream);
             }
             return Convert.ToBase64String(hash);
         }

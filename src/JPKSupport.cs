@@ -14,13 +14,13 @@ namespace Paka
 		private JPKLib processor;
 
 		public delegate void ActionHandler(JPKSupport caller);
-		private ActionHandler d;
+		private ActionHandler actionHandler;
 		public event ActionHandler ActionEvent
 		{
 			// Subscription is guarded by locking this instance. Any other code that locks the same
 			// object contends with it.
-			add { lock (this) { d += value; } }
-			remove { lock (this) { d -= value; } }
+			add { lock (this) { actionHandler += value; } }
+			remove { lock (this) { actionHandler -= value; } }
 		}
 
 		//wint user setable stuff:
@@ -132,11 +132,11 @@ namespace Paka
 		{
 			get
 			{
-				XmlNode rootEinh = dane_Elfina_xml.SelectSingleNode("PlikiJPK");
+				XmlNode root = dane_Elfina_xml.SelectSingleNode("PlikiJPK");
 				// RemoveAll also drops the root's attributes, so Id is appended again. Each read
 				// of this property rebuilds a single PlikJPK from current memory, replacing
 				// whatever was there.
-				rootEinh.RemoveAll();
+				root.RemoveAll();
 				XmlAttribute attrib = dane_Elfina_xml.CreateAttribute("Id");
 				attrib.Value = id;
 				dane_Elfina_xml.DocumentElement.Attributes.Append(attrib);
@@ -148,11 +148,11 @@ namespace Paka
 
         public void Save(XmlDocument dane_Elfina_xml)
         {
-            XmlElement rootEinh = dane_Elfina_xml.CreateElement("PlikJPK");
+            XmlElement root = dane_Elfina_xml.CreateElement("PlikJPK");
 
 			XmlAttribute attrib = dane_Elfina_xml.CreateAttribute("nazwa");
 			attrib.Value = JPK_name;
-			rootEinh.Attributes.Append(attrib);
+			root.Attributes.Append(attrib);
 			attrib = dane_Elfina_xml.CreateAttribute("tryb");
             if (Tryb_roboczy)
             {
@@ -162,96 +162,96 @@ namespace Paka
             {
                 attrib.Value = "testowy";
 			}
-			rootEinh.Attributes.Append(attrib);
+			root.Attributes.Append(attrib);
 			attrib = dane_Elfina_xml.CreateAttribute("id");
 			attrib.Value = id;
-			rootEinh.Attributes.Append(attrib);
+			root.Attributes.Append(attrib);
 
-			AddNodeValue(rootEinh, "StatusElfina", OstatniaAkcjaOpis);
-			AddNodeValue(rootEinh, "DataUtworzenia", GetNodeValue("//*[local-name() = 'DataWytworzeniaJPK']"));
-			AddNodeValue(rootEinh, "DaneJPK", JPK_content_txt);
+			AddNodeValue(root, "StatusElfina", OstatniaAkcjaOpis);
+			AddNodeValue(root, "DataUtworzenia", GetNodeValue("//*[local-name() = 'DataWytworzeniaJPK']"));
+			AddNodeValue(root, "DaneJPK", JPK_content_txt);
 			// Optional elements are written only when they have content. Load treats a missing
 			// element and an empty one alike.
 			if ((encrypted_jpk_content_txt != null) && (encrypted_jpk_content_txt.Length > 0))
 			{
-				AddNodeValue(rootEinh, "DaneJPKDoWysylki", encrypted_jpk_content_txt);
+				AddNodeValue(root, "DaneJPKDoWysylki", encrypted_jpk_content_txt);
 			}
 			if ((init_upload_xml != null) && (init_upload_xml.OuterXml.Length > 0))
 			{
-                XmlElement InitUploadNode = rootEinh.OwnerDocument.CreateElement("InitUpload");
+                XmlElement InitUploadNode = root.OwnerDocument.CreateElement("InitUpload");
                 // The init-upload document is stored as escaped text, not as child nodes. Load
                 // does not read it back.
                 InitUploadNode.InnerText = init_upload_xml.InnerXml;
                 XmlAttribute authAttrib = dane_Elfina_xml.CreateAttribute("sposob_autoryzacji");
                 authAttrib.Value = "podpis cyfrowy";
                 InitUploadNode.Attributes.Append(authAttrib);
-				rootEinh.AppendChild(InitUploadNode);
+				root.AppendChild(InitUploadNode);
 			}
 
 			if ((init_upload_txt_signed != null) && (init_upload_txt_signed.Length > 0))
 			{
-				AddNodeValue(rootEinh, "InitUploadSigned", init_upload_txt_signed);
+				AddNodeValue(root, "InitUploadSigned", init_upload_txt_signed);
 			}
 			
 			if ((init_upload_xml_response != null) && (init_upload_xml_response.InnerXml.Length > 0))
 			{
-				AddNodeValue(rootEinh, "InitUploadResponse", init_upload_xml_response.InnerXml);
+				AddNodeValue(root, "InitUploadResponse", init_upload_xml_response.InnerXml);
 			}
 
 			if ((wysylki != null) && (wysylki.Count > 0))
 			{
-                XmlElement wysylkiEinh = dane_Elfina_xml.CreateElement("Wysylki");
+                XmlElement rootWys = dane_Elfina_xml.CreateElement("Wysylki");
                 foreach (Wysylka wysylka in wysylki)
 				{
-					wysylkiEinh.AppendChild(wysylka.XmlAppendChildJPK(dane_Elfina_xml));
+					rootWys.AppendChild(wysylka.XmlAppendChildJPK(dane_Elfina_xml));
 				}
-                rootEinh.AppendChild(wysylkiEinh);
+                root.AppendChild(rootWys);
 			}
 
-			dane_Elfina_xml.DocumentElement.AppendChild(rootEinh);
+			dane_Elfina_xml.DocumentElement.AppendChild(root);
         }
 
         public void Load(XmlDocument dane_Elfina_xml)
         {
-			XmlNode rootEinh = dane_Elfina_xml.SelectSingleNode("PlikiJPK");
+			XmlNode root = dane_Elfina_xml.SelectSingleNode("PlikiJPK");
 			// "//PlikJPK" searches from the document root, so when several PlikJPK elements exist
 			// the first in document order wins.
-			String tryb = GetAttrValue(rootEinh, "//PlikJPK", "tryb");
+			String tryb = GetAttrValue(root, "//PlikJPK", "tryb");
 			if ((tryb != null) && (tryb.Length > 0))
 			{
 				Tryb_roboczy = (tryb == "roboczy");
 			}
 
-			String saveId = GetAttrValue(rootEinh, "//PlikJPK", "id");
+			String saveId = GetAttrValue(root, "//PlikJPK", "id");
 			if ((saveId != null) && (saveId.Length > 0))
 			{
 				id = saveId;
 			}
 
-			String statusElfina = GetNodeValue(rootEinh, "//StatusElfina");
+			String statusElfina = GetNodeValue(root, "//StatusElfina");
 			ostatnia_akcja = AkcjaZOpisu(statusElfina);
 
 			
-			String daneJPKDoWysyki = GetNodeValue(rootEinh, "//DaneJPKDoWysylki"); 
+			String daneJPKDoWysyki = GetNodeValue(root, "//DaneJPKDoWysylki"); 
 			if ((daneJPKDoWysyki != null) && (daneJPKDoWysyki.Length > 0))
 			{
-				encrypted_jpk_content_txt = GetNodeValue(rootEinh, "//DaneJPKDoWysylki");
+				encrypted_jpk_content_txt = GetNodeValue(root, "//DaneJPKDoWysylki");
 			}
 
-			daneJPKDoWysyki = GetNodeValue(rootEinh, "//InitUploadSigned"); 
+			daneJPKDoWysyki = GetNodeValue(root, "//InitUploadSigned"); 
 			if ((daneJPKDoWysyki != null) && (daneJPKDoWysyki.Length > 0))
 			{
-				init_upload_txt_signed = GetNodeValue(rootEinh, "//InitUploadSigned");
+				init_upload_txt_signed = GetNodeValue(root, "//InitUploadSigned");
 			}
 
-			daneJPKDoWysyki = GetNodeValue(rootEinh, "//InitUploadResponse"); 
+			daneJPKDoWysyki = GetNodeValue(root, "//InitUploadResponse"); 
 			if ((daneJPKDoWysyki != null) && (daneJPKDoWysyki.Length > 0))
 			{
-				init_upload_xml_response.LoadXml(GetNodeValue(rootEinh, "//InitUploadResponse"));
+				init_upload_xml_response.LoadXml(GetNodeValue(root, "//InitUploadResponse"));
 			}
 
-			XmlNode einhHistoriaWysylek = rootEinh.SelectSingleNode("//Wysylki");
-			if (einhHistoriaWysylek != null)
+			XmlNode historiaWysylek = root.SelectSingleNode("//Wysylki");
+			if (historiaWysylek != null)
 			{
                 // The history is replaced, not merged, and only when a Wysylki element exists.
                 // Without one, the list from the constructor stays empty.
@@ -259,18 +259,18 @@ namespace Paka
 				ostatnia_wysylka = null;
 				// Only Testowa and Robocza children are submissions. The element name alone
 				// decides the submission mode.
-				XmlNodeList historyItems = einhHistoriaWysylek.SelectNodes("Testowa | Robocza");
-				foreach (XmlNode einhWysylka in historyItems)
+				XmlNodeList historyItems = historiaWysylek.SelectNodes("Testowa | Robocza");
+				foreach (XmlNode wysylkaNode in historyItems)
 				{
-					String numerReferencyjny = GetNodeValue(einhWysylka, "NumerReferencyjny");
-					String statusOpis = GetNodeValue(einhWysylka, "StatusOpis");
-					String statusNumer = GetNodeValue(einhWysylka, "StatusNumer");					
-					Boolean robocza = (einhWysylka.Name == "Robocza");
+					String numerReferencyjny = GetNodeValue(wysylkaNode, "NumerReferencyjny");
+					String statusOpis = GetNodeValue(wysylkaNode, "StatusOpis");
+					String statusNumer = GetNodeValue(wysylkaNode, "StatusNumer");					
+					Boolean robocza = (wysylkaNode.Name == "Robocza");
 					
-					String upo = GetNodeValue(einhWysylka, "UPO");
-					String dataWysylki = GetNodeValue(einhWysylka, "DataWysyłki");
-                    String upoStatusOpis = GetNodeValue(einhWysylka, "StatusUpoOpis");
-                    String upoStatusNumer = GetNodeValue(einhWysylka, "StatusUpoNumer");
+					String upo = GetNodeValue(wysylkaNode, "UPO");
+					String dataWysylki = GetNodeValue(wysylkaNode, "DataWysyłki");
+                    String upoStatusOpis = GetNodeValue(wysylkaNode, "StatusUpoOpis");
+                    String upoStatusNumer = GetNodeValue(wysylkaNode, "StatusUpoNumer");
 					Wysylka wysylka = new Wysylka(numerReferencyjny, statusOpis, statusNumer, robocza, upo, dataWysylki, upoStatusOpis, upoStatusNumer);
                     wysylki.Add(wysylka);
 					if (ostatnia_wysylka == null)
@@ -453,9 +453,9 @@ namespace Paka
 			set
 			{				
 				this.tryb_roboczy = value;
-				if (d != null)
+				if (actionHandler != null)
 				{
-					d(this);
+					actionHandler(this);
 				}
 			}
 		}
@@ -480,9 +480,9 @@ namespace Paka
 				this.ostatnia_akcja = value;
 				// Every action change restamps the context time with the current local time.
 				data_kontekstowa = DateTime.Now.ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
-				if (d != null)
+				if (actionHandler != null)
 				{
-					d(this);
+					actionHandler(this);
 				}
             }
 		}
@@ -611,10 +611,10 @@ namespace Paka
 			try
 			{
 				XmlDocument wysylkaDoc = new XmlDocument();
-				XmlNode wysylkaEinh = ostatnia_wysylka.XmlAppendChild(wysylkaDoc);
+				XmlNode wysylkaNode = ostatnia_wysylka.XmlAppendChild(wysylkaDoc);
 				XmlAttribute attrib = wysylkaDoc.CreateAttribute("id");
 				attrib.Value = id;
-				wysylkaEinh.Attributes.Append(attrib);
+				wysylkaNode.Attributes.Append(attrib);
 				attrib = wysylkaDoc.CreateAttribute("decl");
 				// The "decl" value is the name up to the second underscore. For example,
 				// "JPK_VAT_3_x.xml" gives "JPK_VAT". With fewer than two underscores, Substring
@@ -622,12 +622,12 @@ namespace Paka
 				int firstindex = JPK_name.IndexOf('_');
 				int indexOfSysId = JPK_name.IndexOf('_', firstindex + 1);
 				attrib.Value = JPK_name.Substring(0, indexOfSysId) /*Kod systemowy*/;
-				wysylkaEinh.Attributes.Append(attrib);
+				wysylkaNode.Attributes.Append(attrib);
 				attrib = wysylkaDoc.CreateAttribute("filename");
 				attrib.Value = JPK_name;
-				wysylkaEinh.Attributes.Append(attrib);
+				wysylkaNode.Attributes.Append(attrib);
 
-				string s = wysylkaEinh.OuterXml;
+				string s = wysylkaNode.OuterXml;
 				// Each entry is appended as one line of XML to a UTF-8 file next to the
 				// executable. The file is created on the first write.
 				StreamWriter file = new StreamWriter(
@@ -646,9 +646,9 @@ namespace Paka
 		#region inneFunKCJE
 		public static void AddNodeValue(XmlNode node, string name, string value)
 		{
-			XmlElement newEnh = node.OwnerDocument.CreateElement(name);
-			newEnh.InnerText = value;
-			node.AppendChild(newEnh);
+			XmlElement element = node.OwnerDocument.CreateElement(name);
+			element.InnerText = value;
+			node.AppendChild(element);
 		}
 		private string GetNodeValue(string xpath)
 		{
