@@ -127,10 +127,10 @@ namespace Paka
             // Every intercepted URL cancels the navigation; only unmatched URLs load normally.
             if (e.uRL.ToString().StartsWith("http://return-modal-result.vendor.example/"))
 			{
-                string KRS = e.uRL.ToString().Trim();
+                string url = e.uRL.ToString().Trim();
                 // The key is whatever follows the last slash.
-                int i = KRS.LastIndexOf("/")+1;
-                oppKRS = KRS.Substring(i);
+                int i = url.LastIndexOf("/")+1;
+                oppKRS = url.Substring(i);
                 oppNazwa = (sponsorzy[oppKRS]).ToString();
                 // Pads the key to the ten-digit form, for example "207304" becomes "0000207304".
                 // The name lookup above must use the unpadded key.

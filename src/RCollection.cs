@@ -24,11 +24,11 @@ namespace Paka{
 		}
 
 		public IEnumerator<IRozliczenie> GetEnumerator() {
-			return (IEnumerator<IRozliczenie>)list.GetEnumerator();
+			return list.GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-			return (System.Collections.IEnumerator)list.GetEnumerator();
+			return list.GetEnumerator();
 		}
 			
 		public void ShowDialog (){

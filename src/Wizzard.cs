@@ -266,11 +266,11 @@ namespace Paka
 		/// <summary>
 		/// Must keep the column order of the support row built in CreateList.
 		/// </summary>
-		private void jpk_Action(JPKSupport jf)
+		private void jpk_Action(JPKSupport jpk)
 		{
 			foreach(ListViewItem item in listView1.Items)
 			{
-				if(item.Tag==jf)
+				if(item.Tag==jpk)
 				{
 					string l=item.Text;
 					item.SubItems.Clear();

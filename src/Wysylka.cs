@@ -151,14 +151,14 @@ namespace Paka
         /// <param name="nrRef"></param>
         /// <param name="statusOpis"></param>
         /// <param name="robocza"></param>
-        public Wysylka(string nrRef, string statusOpis, string statusNr, bool robocza, string upoo, string data, string statusUpoOpis, string statusUpoNr)
+        public Wysylka(string nrRef, string statusOpis, string statusNr, bool robocza, string upo, string data, string statusUpoOpis, string statusUpoNr)
         {
             this.numer_referencyjny = nrRef;
             this.status_opis = statusOpis;
             this.status_nr = statusNr;
             // Unlike the other constructor, the receipt and send date are taken as given, with no
             // check or reformat.
-            this.upo = upoo;
+            this.upo = upo;
             this.tryb_roboczy = robocza;
             this.data_wysylki = data;
             this.status_upo_nr = statusUpoNr;
